@@ -1,0 +1,7 @@
+namespace GALREVAN.ProjectManagement.Business
+{
+    public class PMConstants
+    {
+        public const string ProjectManagementModuleName = "ProjectManagement";
+    }
+}

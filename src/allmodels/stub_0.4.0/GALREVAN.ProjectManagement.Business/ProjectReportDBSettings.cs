@@ -1,0 +1,11 @@
+using GALREVAN.Framework.Common.Configs;
+
+namespace GALREVAN.ProjectManagement.Business
+{
+    public class ProjectReportDBSettings : DBSettings
+    {
+        public ProjectReportDBSettings()
+        {
+        }
+    }
+}
