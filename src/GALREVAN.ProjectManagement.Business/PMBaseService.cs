@@ -25,7 +25,7 @@ namespace GALREVAN.ProjectManagement.Business
             Logger = logger;
         }
 
-        protected virtual void SetOwnerIfNeeded(IPMUsersEntity entity, RequestUser actor)
+        protected virtual void SetOwnerIfNeeded(IPmUsersEntity entity, RequestUser actor)
         {
             if (entity == null)
             {
@@ -44,7 +44,7 @@ namespace GALREVAN.ProjectManagement.Business
             }
         }
 
-        protected virtual void SetPermission(IPMUsersEntity entity, RequestUser actor)
+        protected virtual void SetPermission(IPmUsersEntity entity, RequestUser actor)
         {
             if (entity == null)
             {
@@ -64,9 +64,9 @@ namespace GALREVAN.ProjectManagement.Business
             }
         }
 
-        protected virtual void SetACL(PMBaseEntity baseEntity, IEnumerable<PMBaseEntity> parentEntities)
+        protected virtual void SetACL(PmBaseEntity baseEntity, IEnumerable<PmBaseEntity> parentEntities)
         {
-            baseEntity.ACLObject = ACLObjectBuilder.BuildACL(baseEntity, baseEntity, parentEntities);
+            baseEntity.ACLObject = AclObjectBuilder.BuildAcl(baseEntity, baseEntity, parentEntities);
         }
 
     }

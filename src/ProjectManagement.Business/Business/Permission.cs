@@ -2,41 +2,41 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using GALREVAN.Framework.ApiUtils;
+using GALREVAN.Framework.Business;
 using GALREVAN.ProjectManagement.Entities.Interfaces;
-using GALREVAN.ProjectManagement.Business.Models;
+using GALREVAN.ProjectManagement.Models;
 
 namespace GALREVAN.ProjectManagement.Business
 {
     public interface IPermissionValidation
     {
         T BuildQueryModel<T>(T q, RequestUser actor);
-        PMBaseModel SetModelPermission(PMBaseModel entity, RequestUser actor);
+        PmBaseViewModel SetModelPermission(PmBaseViewModel entity, RequestUser actor);
 
-        bool AllowToModify(IPMUsersEntity entity, RequestUser actor);
-        bool AllowToChangeStatus(IPMUsersEntity entity, RequestUser actor);
-        bool AllowToView(IPMUsersEntity entity, RequestUser actor);
+        bool AllowToModify(IPmUsersEntity entity, RequestUser actor);
+        bool AllowToChangeStatus(IPmUsersEntity entity, RequestUser actor);
+        bool AllowToView(IPmUsersEntity entity, RequestUser actor);
 
-        bool AllowToModifyManager(IPMUsersEntity entity, RequestUser actor);
-        bool AllowToModifyCoordinator(IPMUsersEntity entity, RequestUser actor);
-        bool AllowToModifyFromDate(IPMUsersEntity entity, RequestUser actor);
-        bool AllowToModifyToDate(IPMUsersEntity entity, RequestUser actor);
-        bool AllowToModifyFinishDate(IPMUsersEntity entity, RequestUser actor);
-        bool AllowToCreateSubTasks(IPMUsersEntity entity, RequestUser actor);
+        bool AllowToModifyManager(IPmUsersEntity entity, RequestUser actor);
+        bool AllowToModifyCoordinator(IPmUsersEntity entity, RequestUser actor);
+        bool AllowToModifyFromDate(IPmUsersEntity entity, RequestUser actor);
+        bool AllowToModifyToDate(IPmUsersEntity entity, RequestUser actor);
+        bool AllowToModifyFinishDate(IPmUsersEntity entity, RequestUser actor);
+        bool AllowToCreateSubTasks(IPmUsersEntity entity, RequestUser actor);
     }
 
     public class AllowAllModifyPermissionValidation : IPermissionValidation
     {
         public virtual T BuildQueryModel<T>(T q, RequestUser actor)
         {
-            if (q is PMBaseQueryModel queryModel && !actor.IsSuperUser)
+            if (q is PmBaseQueryModel queryModel && !actor.IsSuperUser)
             {
                 queryModel.ActorUser = actor.UserId;
             }
             return q;
         }
 
-        public virtual PMBaseModel SetModelPermission(PMBaseModel entity, RequestUser actor)
+        public virtual PmBaseViewModel SetModelPermission(PmBaseViewModel entity, RequestUser actor)
         {
             entity.AllowToModify = AllowToModify(entity, actor);
             entity.AllowToChangeStatus = AllowToChangeStatus(entity, actor);
@@ -52,47 +52,47 @@ namespace GALREVAN.ProjectManagement.Business
         }
 
 
-        public virtual bool AllowToView(IPMUsersEntity entity, RequestUser actor)
+        public virtual bool AllowToView(IPmUsersEntity entity, RequestUser actor)
         {
             return true;
         }
 
-        public virtual bool AllowToModify(IPMUsersEntity entity, RequestUser actor)
+        public virtual bool AllowToModify(IPmUsersEntity entity, RequestUser actor)
         {
             return true;
         }
 
-        public virtual bool AllowToChangeStatus(IPMUsersEntity entity, RequestUser actor)
+        public virtual bool AllowToChangeStatus(IPmUsersEntity entity, RequestUser actor)
         {
             return true;
         }
 
-        public virtual bool AllowToModifyManager(IPMUsersEntity entity, RequestUser actor)
+        public virtual bool AllowToModifyManager(IPmUsersEntity entity, RequestUser actor)
         {
             return true;
         }
 
-        public virtual bool AllowToModifyCoordinator(IPMUsersEntity entity, RequestUser actor)
+        public virtual bool AllowToModifyCoordinator(IPmUsersEntity entity, RequestUser actor)
         {
             return true;
         }
 
-        public virtual bool AllowToModifyFromDate(IPMUsersEntity entity, RequestUser actor)
+        public virtual bool AllowToModifyFromDate(IPmUsersEntity entity, RequestUser actor)
         {
             return true;
         }
 
-        public virtual bool AllowToModifyToDate(IPMUsersEntity entity, RequestUser actor)
+        public virtual bool AllowToModifyToDate(IPmUsersEntity entity, RequestUser actor)
         {
             return true;
         }
 
-        public virtual bool AllowToModifyFinishDate(IPMUsersEntity entity, RequestUser actor)
+        public virtual bool AllowToModifyFinishDate(IPmUsersEntity entity, RequestUser actor)
         {
             return true;
         }
 
-        public virtual bool AllowToCreateSubTasks(IPMUsersEntity entity, RequestUser actor)
+        public virtual bool AllowToCreateSubTasks(IPmUsersEntity entity, RequestUser actor)
         {
             return true;
         }
@@ -103,14 +103,14 @@ namespace GALREVAN.ProjectManagement.Business
     {
         public virtual T BuildQueryModel<T>(T q, RequestUser actor) 
         {
-            if (q is PMBaseQueryModel queryModel && !actor.IsSuperUser)
+            if (q is PmBaseQueryModel queryModel && !actor.IsSuperUser)
             {
                 queryModel.ActorUser = actor.UserId;
             }
             return q;
         }
 
-        public virtual PMBaseModel SetModelPermission(PMBaseModel entity, RequestUser actor)
+        public virtual PmBaseViewModel SetModelPermission(PmBaseViewModel entity, RequestUser actor)
         {
             entity.AllowToModify = AllowToModify(entity, actor);
             entity.AllowToChangeStatus = AllowToChangeStatus(entity, actor);
@@ -126,7 +126,7 @@ namespace GALREVAN.ProjectManagement.Business
         }
 
 
-        public virtual bool AllowToView(IPMUsersEntity entity, RequestUser actor)
+        public virtual bool AllowToView(IPmUsersEntity entity, RequestUser actor)
         {
             if (!actor.IsSuperUser)
             {
@@ -143,7 +143,7 @@ namespace GALREVAN.ProjectManagement.Business
             return true;
         }
 
-        public virtual bool AllowToModify(IPMUsersEntity entity, RequestUser actor)
+        public virtual bool AllowToModify(IPmUsersEntity entity, RequestUser actor)
         {
             if (!actor.IsSuperUser)
             {
@@ -158,7 +158,7 @@ namespace GALREVAN.ProjectManagement.Business
             return true;
         }
 
-        public virtual bool AllowToChangeStatus(IPMUsersEntity entity, RequestUser actor)
+        public virtual bool AllowToChangeStatus(IPmUsersEntity entity, RequestUser actor)
         {
             if (!actor.IsSuperUser)
             {
@@ -173,7 +173,7 @@ namespace GALREVAN.ProjectManagement.Business
             return true;
         }
 
-        public virtual bool AllowToModifyManager(IPMUsersEntity entity, RequestUser actor)
+        public virtual bool AllowToModifyManager(IPmUsersEntity entity, RequestUser actor)
         {
             if (!actor.IsSuperUser)
             {
@@ -187,36 +187,7 @@ namespace GALREVAN.ProjectManagement.Business
             return true;
         }
 
-        public virtual bool AllowToModifyCoordinator(IPMUsersEntity entity, RequestUser actor)
-        {
-            if (!actor.IsSuperUser)
-            {
-                var userId = actor.UserId.ToString();
-                if (!(entity.OwnerObj?.Count > 0 && entity.OwnerObj.Contains(userId)) &&
-                    !(entity.AssigneeObj?.Count > 0 && entity.AssigneeObj.Contains(userId)) &&
-                    !(entity.ManagementObj?.Count > 0 && entity.ManagementObj.Contains(userId)))
-                {
-                    return false;
-                }
-            }
-            return true;
-        }
-
-        public virtual bool AllowToModifyFromDate(IPMUsersEntity entity, RequestUser actor)
-        {
-            if (!actor.IsSuperUser)
-            {
-                var userId = actor.UserId.ToString();
-                if (!(entity.OwnerObj?.Count > 0 && entity.OwnerObj.Contains(userId)) &&
-                    !(entity.ManagementObj?.Count > 0 && entity.ManagementObj.Contains(userId)))
-                {
-                    return false;
-                }
-            }
-            return true;
-        }
-
-        public virtual bool AllowToModifyToDate(IPMUsersEntity entity, RequestUser actor)
+        public virtual bool AllowToModifyCoordinator(IPmUsersEntity entity, RequestUser actor)
         {
             if (!actor.IsSuperUser)
             {
@@ -231,7 +202,7 @@ namespace GALREVAN.ProjectManagement.Business
             return true;
         }
 
-        public virtual bool AllowToModifyFinishDate(IPMUsersEntity entity, RequestUser actor)
+        public virtual bool AllowToModifyFromDate(IPmUsersEntity entity, RequestUser actor)
         {
             if (!actor.IsSuperUser)
             {
@@ -245,7 +216,36 @@ namespace GALREVAN.ProjectManagement.Business
             return true;
         }
 
-        public virtual bool AllowToCreateSubTasks(IPMUsersEntity entity, RequestUser actor)
+        public virtual bool AllowToModifyToDate(IPmUsersEntity entity, RequestUser actor)
+        {
+            if (!actor.IsSuperUser)
+            {
+                var userId = actor.UserId.ToString();
+                if (!(entity.OwnerObj?.Count > 0 && entity.OwnerObj.Contains(userId)) &&
+                    !(entity.AssigneeObj?.Count > 0 && entity.AssigneeObj.Contains(userId)) &&
+                    !(entity.ManagementObj?.Count > 0 && entity.ManagementObj.Contains(userId)))
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
+
+        public virtual bool AllowToModifyFinishDate(IPmUsersEntity entity, RequestUser actor)
+        {
+            if (!actor.IsSuperUser)
+            {
+                var userId = actor.UserId.ToString();
+                if (!(entity.OwnerObj?.Count > 0 && entity.OwnerObj.Contains(userId)) &&
+                    !(entity.ManagementObj?.Count > 0 && entity.ManagementObj.Contains(userId)))
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
+
+        public virtual bool AllowToCreateSubTasks(IPmUsersEntity entity, RequestUser actor)
         {
             if (!actor.IsSuperUser)
             {
@@ -265,7 +265,7 @@ namespace GALREVAN.ProjectManagement.Business
     {
         public virtual T BuildQueryModel<T>(T q, RequestUser actor)
         {
-            if (q is PMBaseQueryModel queryModel && !actor.IsSuperUser)
+            if (q is PmBaseQueryModel queryModel && !actor.IsSuperUser)
             {
                 queryModel.ActorUser = actor.UserId;
                 queryModel.ActorInfo = new List<string>();
@@ -273,7 +273,7 @@ namespace GALREVAN.ProjectManagement.Business
             }
             return q;
         }
-        public virtual PMBaseModel SetModelPermission(PMBaseModel entity, RequestUser actor)
+        public virtual PmBaseViewModel SetModelPermission(PmBaseViewModel entity, RequestUser actor)
         {
             entity.AllowToModify = AllowToModify(entity, actor);
             entity.AllowToChangeStatus = AllowToChangeStatus(entity, actor);
@@ -289,7 +289,7 @@ namespace GALREVAN.ProjectManagement.Business
         }
 
 
-        public virtual bool AllowToView(IPMUsersEntity entity, RequestUser actor)
+        public virtual bool AllowToView(IPmUsersEntity entity, RequestUser actor)
         {
             if (!actor.IsSuperUser)
             {
@@ -307,7 +307,7 @@ namespace GALREVAN.ProjectManagement.Business
             return true;
         }
 
-        public virtual bool AllowToModify(IPMUsersEntity entity, RequestUser actor)
+        public virtual bool AllowToModify(IPmUsersEntity entity, RequestUser actor)
         {
             if (!actor.IsSuperUser)
             {
@@ -321,36 +321,7 @@ namespace GALREVAN.ProjectManagement.Business
             return true;
         }
 
-        public virtual bool AllowToChangeStatus(IPMUsersEntity entity, RequestUser actor)
-        {
-            if (!actor.IsSuperUser)
-            {
-                var userId = actor.UserId.ToString();
-                if (!(entity.OwnerObj?.Count > 0 && entity.OwnerObj.Contains(userId)) &&
-                    !(entity.AssigneeObj?.Count > 0 && entity.AssigneeObj.Contains(userId)) &&
-                    !(entity.ManagementObj?.Count > 0 && entity.ManagementObj.Contains(userId)))
-                {
-                    return false;
-                }
-            }
-            return true;
-        }
-
-        public virtual bool AllowToModifyManager(IPMUsersEntity entity, RequestUser actor)
-        {
-            if (!actor.IsSuperUser)
-            {
-                var userId = actor.UserId.ToString();
-                if (!(entity.OwnerObj?.Count > 0 && entity.OwnerObj.Contains(userId)) &&
-                    !(entity.ManagementObj?.Count > 0 && entity.ManagementObj.Contains(userId)))
-                {
-                    return false;
-                }
-            }
-            return true;
-        }
-
-        public virtual bool AllowToModifyCoordinator(IPMUsersEntity entity, RequestUser actor)
+        public virtual bool AllowToChangeStatus(IPmUsersEntity entity, RequestUser actor)
         {
             if (!actor.IsSuperUser)
             {
@@ -365,7 +336,7 @@ namespace GALREVAN.ProjectManagement.Business
             return true;
         }
 
-        public virtual bool AllowToModifyFromDate(IPMUsersEntity entity, RequestUser actor)
+        public virtual bool AllowToModifyManager(IPmUsersEntity entity, RequestUser actor)
         {
             if (!actor.IsSuperUser)
             {
@@ -379,7 +350,22 @@ namespace GALREVAN.ProjectManagement.Business
             return true;
         }
 
-        public virtual bool AllowToModifyToDate(IPMUsersEntity entity, RequestUser actor)
+        public virtual bool AllowToModifyCoordinator(IPmUsersEntity entity, RequestUser actor)
+        {
+            if (!actor.IsSuperUser)
+            {
+                var userId = actor.UserId.ToString();
+                if (!(entity.OwnerObj?.Count > 0 && entity.OwnerObj.Contains(userId)) &&
+                    !(entity.AssigneeObj?.Count > 0 && entity.AssigneeObj.Contains(userId)) &&
+                    !(entity.ManagementObj?.Count > 0 && entity.ManagementObj.Contains(userId)))
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
+
+        public virtual bool AllowToModifyFromDate(IPmUsersEntity entity, RequestUser actor)
         {
             if (!actor.IsSuperUser)
             {
@@ -393,7 +379,7 @@ namespace GALREVAN.ProjectManagement.Business
             return true;
         }
 
-        public virtual bool AllowToModifyFinishDate(IPMUsersEntity entity, RequestUser actor)
+        public virtual bool AllowToModifyToDate(IPmUsersEntity entity, RequestUser actor)
         {
             if (!actor.IsSuperUser)
             {
@@ -407,7 +393,21 @@ namespace GALREVAN.ProjectManagement.Business
             return true;
         }
 
-        public virtual bool AllowToCreateSubTasks(IPMUsersEntity entity, RequestUser actor)
+        public virtual bool AllowToModifyFinishDate(IPmUsersEntity entity, RequestUser actor)
+        {
+            if (!actor.IsSuperUser)
+            {
+                var userId = actor.UserId.ToString();
+                if (!(entity.OwnerObj?.Count > 0 && entity.OwnerObj.Contains(userId)) &&
+                    !(entity.ManagementObj?.Count > 0 && entity.ManagementObj.Contains(userId)))
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
+
+        public virtual bool AllowToCreateSubTasks(IPmUsersEntity entity, RequestUser actor)
         {
             if (!actor.IsSuperUser)
             {

@@ -1,6 +1,5 @@
 using System.Linq;
 using GALREVAN.Framework.Business;
-using GALREVAN.Framework.Models;
 using System.Collections.Generic;
 using GALREVAN.ProjectManagement.Entities.Interfaces;
 using GALREVAN.ProjectManagement.Models;

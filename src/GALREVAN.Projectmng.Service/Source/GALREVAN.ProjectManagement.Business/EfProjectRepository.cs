@@ -8,10 +8,8 @@ namespace GALREVAN.ProjectManagement.Business
     using GALREVAN.ProjectManagement.Entities;
     using GALREVAN.ProjectManagement.Models;
     using GALREVAN.Framework.Business;
-    using GALREVAN.Framework.Cache;
     using GALREVAN.Framework.Common;
     using GALREVAN.Framework.DB.Extensions;
-    using GALREVAN.Framework.Entities;
     using GALREVAN.Framework.Hangfire;
     using GALREVAN.Framework.Services.Cache;
     using GALREVAN.Metadata.Common.Extensions;
@@ -20,14 +18,10 @@ namespace GALREVAN.ProjectManagement.Business
     using System.Linq;
     using System.Threading.Tasks;
     using GALREVAN.FileManagementService.Client;
-    using GALREVAN.FileManagementService.Client.Models.Distribution;
-    using GALREVAN.Framework.Configuration.Extensions;
-    using GALREVAN.Framework.Entities.ACL;
     using GALREVAN.FileManagementService.Client.Models.Download;
     using System.Data;
     using Microsoft.Extensions.Configuration;
     using GALREVAN.Framework.DB;
-    using GALREVAN.ProjectManagement.Entities.Columns;
     using System.Linq.Expressions;
 
     public class EfProjectRepository : PmBaseRepository, IProjectRepository
@@ -224,6 +218,7 @@ namespace GALREVAN.ProjectManagement.Business
             this._dbContext.Projects.Update(project);
 
             await this._dbContext.SaveChangesAsync();
+            InvalidCache(applicationId, project.Id);
 
 
             if (reorder)
@@ -254,6 +249,7 @@ namespace GALREVAN.ProjectManagement.Business
 
             this._dbContext.Projects.Update(project);
             await this._dbContext.SaveChangesAsync();
+            InvalidCache(applicationId, project.Id);
 
             if (reorder)
             {
@@ -283,6 +279,7 @@ namespace GALREVAN.ProjectManagement.Business
 
             this._dbContext.Projects.UpdateRange(projects);
             await this._dbContext.SaveChangesAsync();
+            projects.ForEach(x => InvalidCache(applicationId, x.Id));
 
             if (reorder)
             {
@@ -312,6 +309,7 @@ namespace GALREVAN.ProjectManagement.Business
 
             this._dbContext.Projects.UpdateRange(projects);
             await this._dbContext.SaveChangesAsync();
+            projects.ForEach(x => InvalidCache(applicationId, x.Id));
 
             if (reorder)
             {

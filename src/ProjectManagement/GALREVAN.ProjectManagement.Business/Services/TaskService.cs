@@ -4,7 +4,6 @@ using GALREVAN.Framework.Business;
 using GALREVAN.Framework.Common.Exceptions;
 using GALREVAN.Framework.Common.Extensions;
 using GALREVAN.ProjectManagement.Business.MapperProfiles;
-using GALREVAN.ProjectManagement.DB.Repositories;
 using GALREVAN.ProjectManagement.Entities;
 using GALREVAN.ProjectManagement.Entities.Enums;
 using GALREVAN.ProjectManagement.Models;
@@ -318,6 +317,9 @@ namespace GALREVAN.ProjectManagement.Business
             }
 
             var deletedTasks = await _taskRepository.DeleteManyAsync(applicationId, deleteIds, reorder);
+
+            foreach (var deletedTaskId in deletedTasks.Select(x => x.Id))
+                await _taskRelationRepository.DeleteByTaskAsync(applicationId, deletedTaskId);
 
             foreach (var interceptor in _taskAfterDeleteInterceptors.OrderBy(x => x.Order))
                 foreach (var task in deletedTasks.Where(x => x.Id != Guid.Empty))

@@ -8,10 +8,8 @@ using GALREVAN.FileManagementService.Client;
 using GALREVAN.Framework.ApiUtils.Utils;
 using GALREVAN.Framework.Business;
 using GALREVAN.Framework.Services.Cache;
-using GALREVAN.Framework.Common.Utils;
 using GALREVAN.Framework.Common;
 using GALREVAN.Framework.Configuration;
-using GALREVAN.Framework.Entities;
 using GALREVAN.ProjectManagement.DB;
 using GALREVAN.ProjectManagement.Business.Configs;
 
@@ -79,6 +77,8 @@ namespace GALREVAN.ProjectManagement.Business
 
             services.RegisterFileServiceComponents(configuration);
 
+            services.AddScoped<IPermissionValidator, AllowAllModifyPermissionValidator>();
+            services.AddScoped<IPermissionValidator, AllowAssigneeModifyPermissionValidator>();
             services.AddScoped<IPermissionValidator, ManagerIsGodPermissionValidator>();
             services.AddScoped<IPermissionValidatorResolver, PermissionValidatorResolver>();
 

@@ -4,15 +4,9 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using GALREVAN.Framework.Business;
 using GALREVAN.Framework.Common;
-using GALREVAN.Framework.Common.Configurations;
-using GALREVAN.Framework.Common.Constants;
 using GALREVAN.Framework.Common.Exceptions;
 using GALREVAN.Framework.Common.Extensions;
-using GALREVAN.Framework.Common.Utility;
 using GALREVAN.Framework.DB.Extensions;
-using GALREVAN.Framework.Models.Paging;
-using GALREVAN.ProjectManagement.Business.Extensions;
-using GALREVAN.ProjectManagement.Business.Utilities;
 using GALREVAN.ProjectManagement.Entities;
 using GALREVAN.ProjectManagement.Entities.Enums;
 using GALREVAN.ProjectManagement.Models;
@@ -329,6 +323,13 @@ namespace GALREVAN.ProjectManagement.Business
             IEnumerable<PmTask> newTasks = tasks.Clone();
             foreach (var newTask in newTasks)
             {
+                var newTaskId = Guid.NewGuid();
+                foreach (var child in newTasks.Where(x => x.ParentId == newTask.Id))
+                {
+                    child.ParentId = newTaskId;
+                }
+                newTask.Id = newTaskId;
+                newTask.Code = string.Empty;
                 newTask.ProjectId = newProjectId;
                 newTask.StatusObj = PmStatusEnums.EditingStatus;
             }
@@ -347,7 +348,7 @@ namespace GALREVAN.ProjectManagement.Business
         public virtual async Task<PmProject> DeleteAsync(Guid applicationId, Guid projectId, bool reorder, RequestUser actor)
         {
             IEnumerable<PmProject> projects = await _projectRepository.GetDescendants(applicationId, projectId);
-            if (projects != null && projects.Count() > 0 && projects.All(x => x.Id != projectId))
+            if (projects != null && projects.Count() > 0 && projects.Any(x => x.Id != projectId))
             {
                 throw new InvalidOperationException("ProjectContainsChildren");
             }
@@ -372,7 +373,7 @@ namespace GALREVAN.ProjectManagement.Business
         {
             ProjectViewModel project = await FindByCodeAsync(applicationId, projectCode, actor);
             IEnumerable<PmProject> projects = await _projectRepository.GetDescendants(applicationId, project.Id);
-            if (projects != null && projects.Count() > 0 && projects.All(x => x.Code != projectCode))
+            if (projects != null && projects.Count() > 0 && projects.Any(x => x.Code != projectCode))
             {
                 throw new InvalidOperationException("ProjectContainsChildren");
             }

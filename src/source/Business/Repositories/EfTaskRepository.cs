@@ -8,21 +8,18 @@ using Hangfire;
 using LinqKit;
 using Microsoft.Extensions.Configuration;
 using Microsoft.EntityFrameworkCore;
-using GALREVAN.BaseCategory.Business.Entity.Queries;
 using GALREVAN.BaseService.Business.Sequence;
 using GALREVAN.BaseService.Entities;
-using GALREVAN.Framework.Cache;
+using GALREVAN.Framework.Services.Cache;
 using GALREVAN.Framework.Common;
 using GALREVAN.Framework.DB.Extensions;
 using GALREVAN.Framework.Hangfire;
 using GALREVAN.Metadata.Common;
-using GALREVAN.Metadata.Entities;
 using GALREVAN.Metadata.Models.Query;
 using GALREVAN.ProjectManagement.Business.Configs;
 using GALREVAN.ProjectManagement.DB;
 using GALREVAN.ProjectManagement.Entities;
 using GALREVAN.ProjectManagement.Models;
-using GALREVAN.ProjectManagement.Models.Queries;
 using GALREVAN.Framework.Common.Extensions;
 using GALREVAN.Framework.DB;
 using Microsoft.Data.SqlClient;
@@ -271,6 +268,7 @@ namespace GALREVAN.ProjectManagement.Business
 
             _dbContext.Tasks.RemoveRange(task);
             await _dbContext.SaveChangesAsync();
+            InvalidCache(applicationId, task);
 
             if (reorder)
             {
@@ -300,6 +298,7 @@ namespace GALREVAN.ProjectManagement.Business
             await DeleteMetadataAndAcl(applicationId, "PmTask", new string[]{task.Id.ToString()});
 
             await _dbContext.SaveChangesAsync();
+            InvalidCache(applicationId, task);
 
             if (reorder)
             {
@@ -740,6 +739,21 @@ namespace GALREVAN.ProjectManagement.Business
                 if (task.CLevel.HasValue)
                 {
                     exist.c_level = task.CLevel;
+                }
+
+                if (task.ObjectId.HasValue)
+                {
+                    exist.ObjectId = task.ObjectId;
+                }
+
+                if (task.ObjectType is not null)
+                {
+                    exist.ObjectType = task.ObjectType;
+                }
+
+                if (task.ObjectAction is not null)
+                {
+                    exist.ObjectAction = task.ObjectAction;
                 }
                 
                 exist.LastModifiedOnDate = DateTime.Now;

@@ -1,6 +1,5 @@
 using AutoMapper;
 using GALREVAN.Framework.Common;
-using GALREVAN.Framework.Entities.Metadata;
 using GALREVAN.ProjectManagement.Business.Shared.ModelFactories;
 using GALREVAN.ProjectManagement.Entities;
 using GALREVAN.ProjectManagement.Entities.Enums;

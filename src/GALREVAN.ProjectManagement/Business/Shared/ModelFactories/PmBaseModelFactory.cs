@@ -5,7 +5,6 @@ namespace GALREVAN.ProjectManagement.Business.Shared.ModelFactories
     using System;
     using Microsoft.AspNetCore.Http;
     using Microsoft.Extensions.Configuration;
-    using GALREVAN.Framework.Services.Cache.Distributed;
     using GALREVAN.ProjectManagement.Entities.Enums;
 
     public class PmBaseModelFactory

@@ -2,9 +2,9 @@ using GALREVAN.Framework.Common.Configs;
 
 namespace GALREVAN.ProjectManagement.Business
 {
-    public class ProjectManagementDBSettings : DBSettings
+    public class ProjectManagementDbSettings : DBSettings
     {
-        public ProjectManagementDBSettings()
+        public ProjectManagementDbSettings()
         {
         }
     }

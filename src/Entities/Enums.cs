@@ -1,0 +1,38 @@
+namespace GALREVAN.ProjectManagement.Entities.Enums
+{
+    public enum PmStatusEnums
+    {
+        EditingStatus = 0,
+        Done = 1,
+        Close = 2,
+        Completed = 3
+    }
+
+    public enum PmPriorityEnums
+    {
+        Normal = 0,
+        Low = 1,
+        High = 2
+    }
+
+    /// <summary>Where a project or task stands against its ToDate.</summary>
+    public enum PmStatusByDateEnums
+    {
+        FinishOnTime = 1,
+        DoneOverdue = 2,
+        OverdueToStart = 3,
+        SoonOverdueToStart = 4
+    }
+
+    public enum RelationTypeEnums
+    {
+        Task = 0,
+        Dependent = 1,
+        PreDependent = 2,
+        ClaimFrom = 3,
+        ClaimTo = 4,
+        IssueTo = 5,
+        IssueFrom = 6,
+        Requirement = 7
+    }
+}
