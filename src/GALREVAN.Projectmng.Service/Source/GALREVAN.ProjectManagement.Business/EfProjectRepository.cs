@@ -552,6 +552,8 @@ namespace GALREVAN.ProjectManagement.Business
         public virtual async Task ReorderProjects(Guid applicationId)
         {
             await this._dbContext.Database.GetDbConnection().ExecuteAsync("ProjectReorder", new { applicationId }, commandType: CommandType.StoredProcedure);
+            var projectIds = await _dbContext.Projects.Where(x => x.ApplicationId == applicationId).Select(x => x.Id).ToListAsync();
+            projectIds.ForEach(x => InvalidCache(applicationId, x));
         }
 
         private IQueryable<PmProject> BuildQuery(Guid applicationId, ProjectQueryModel q)
@@ -591,7 +593,7 @@ namespace GALREVAN.ProjectManagement.Business
 
         protected virtual async Task<PmProject> FindWithoutCacheAsync(Guid applicationId, Guid projectId)
         {
-            return await _dbContext.Projects
+            return await _dbContext.Projects.AsNoTracking()
                 .FirstOrDefaultAsync(q => q.ApplicationId.Equals(applicationId) && q.Id.Equals(projectId) && !q.IsDeleted);
         }
 

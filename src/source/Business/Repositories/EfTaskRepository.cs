@@ -887,6 +887,8 @@ namespace GALREVAN.ProjectManagement.Business
             await conn.ExecuteAsync(command,
                 parameters,
                 commandType: System.Data.CommandType.StoredProcedure);
+            var tasks = await _dbContext.Tasks.AsNoTracking().Where(x => x.ProjectId == projectId).ToListAsync();
+            tasks.ForEach(x => InvalidCache(applicationId, x));
 
             #endregion
         }
