@@ -121,7 +121,7 @@ namespace GALREVAN.ProjectManagement.Business.Tests
         public async Task TasksAreDeletedByCodeAndManyWithTheirRelations()
         {
             var (project, a, b, c) = await SaveTasks();
-            var others = (await Tasks(x => x.SaveAsync(_app, new[] { "D", "E", "F", "G" }.Select(name => new PmTask { ProjectId = project, Name = name }), _u))).ToList();
+            var others = (await Tasks(x => x.SaveAsync(_app, new[] { "D", "E", "F", "G" }.Select(name => new PmTask { ProjectId = project, Name = name }).ToList(), _u))).ToList();
             var relations = others.Where(x => x.Name != "E")
                 .Select(x => new PmTaskRelation { Object1Key = x.Id, Object2Key = c.Id.ToString(), RelationTypeObj = RelationTypeEnums.Dependent });
             await _fixture.Call<ITaskRelationRepository, IEnumerable<PmTaskRelation>>(x => x.SaveAsync(_app, relations.ToList(), _u.UserId));
