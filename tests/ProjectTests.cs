@@ -155,7 +155,8 @@ namespace GALREVAN.ProjectManagement.Business.Tests
             var ids = new List<Guid>();
             foreach (var code in new[] { "D1", "D2", "D3", "D4", "KEEP" })
             {
-                ids.Add((await Save(new PmProject { Code = code }, _u)).Id);
+                // Saved without a background reorder, which would renumber the projects while a delete checks them.
+                ids.Add((await _fixture.Call<IProjectService, ProjectViewModel>(x => x.SaveAsync(_app, new PmProject { Code = code }, false, _u))).Id);
             }
 
             await _fixture.Call<IProjectService, PmProject>(x => x.DeleteAsync(_app, "D1", _u));

@@ -110,6 +110,9 @@ namespace GALREVAN.ProjectManagement.Business.Tests
             Assert.Equal("TaskContainsChildren", many.Message);
 
             await Tasks(x => x.DeleteAsync(_app, b.Id, _u));
+            await PmFixture.Eventually(async () =>
+                (await Tasks(x => x.ListByProjectAsync(_app, a.ProjectId))).Single(x => x.Id == a.Id) is { } numbered && numbered.c_right == numbered.c_left + 1
+                && (await Tasks(x => x.GetDescendantsAsync(_app, a.Id, _u))).Count() == 1);
             await Tasks(x => x.DeleteAsync(_app, a.Id, _u));
 
             Assert.Null(await Tasks(x => x.FindAsync(_app, a.Id, _u)));
@@ -121,15 +124,17 @@ namespace GALREVAN.ProjectManagement.Business.Tests
         public async Task TasksAreDeletedByCodeAndManyWithTheirRelations()
         {
             var (project, a, b, c) = await SaveTasks();
-            var others = (await Tasks(x => x.SaveAsync(_app, new[] { "D", "E", "F", "G" }.Select(name => new PmTask { ProjectId = project, Name = name }).ToList(), _u))).ToList();
+            await WaitForTree(a.Id, 2);
+            // Saved and deleted without a background reorder, which would renumber the tree while a delete checks it.
+            var others = (await Tasks(x => x.SaveAsync(_app, new[] { "D", "E", "F", "G" }.Select(name => new PmTask { ProjectId = project, Name = name }).ToList(), false, _u))).ToList();
             var relations = others.Where(x => x.Name != "E")
                 .Select(x => new PmTaskRelation { Object1Key = x.Id, Object2Key = c.Id.ToString(), RelationTypeObj = RelationTypeEnums.Dependent });
             await _fixture.Call<ITaskRelationRepository, IEnumerable<PmTaskRelation>>(x => x.SaveAsync(_app, relations.ToList(), _u.UserId));
 
-            await Tasks(x => x.DeleteAsync(_app, others[1].Code, _u));
-            await Tasks(x => x.DeleteManyAsync(_app, new[] { others[0].Id }, _u));
+            await Tasks(x => x.DeleteAsync(_app, others[1].Code, false, _u));
+            await Tasks(x => x.DeleteManyAsync(_app, new[] { others[0].Id }, false, _u));
             Assert.Equal(2, (await _fixture.Call<ITaskRelationRepository, IEnumerable<PmTaskRelation>>(x => x.GetByTaskAsync(_app, c.Id))).Count());
-            await Tasks(x => x.DeleteManyAsync(_app, new[] { others[2].Code, others[3].Code }, _u));
+            await Tasks(x => x.DeleteManyAsync(_app, new[] { others[2].Code, others[3].Code }, false, _u));
 
             Assert.Null(await Tasks(x => x.FindByCodeAsync(_app, others[1].Code, _u)));
             Assert.Equal(new[] { a.Id, b.Id, c.Id }.OrderBy(x => x), (await Tasks(x => x.ListByProjectAsync(_app, project))).Select(x => x.Id).OrderBy(x => x));
