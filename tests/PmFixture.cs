@@ -25,6 +25,8 @@ namespace GALREVAN.ProjectManagement.Business.Tests
             builder.Services.AddHangfireServer();
             builder.Services.RegisterProjectManagementServiceComponents(builder.Configuration);
             builder.Services.AddScoped<ITaskAfterDeletedInterceptor, RecordingTaskAfterDeletedInterceptor>();
+            builder.Services.AddScoped<ITaskBeforeSaveInterceptor, RecordingTaskSaveInterceptor>();
+            builder.Services.AddScoped<ITaskAfterSavedInterceptor, RecordingTaskSaveInterceptor>();
             Host = builder.Build();
             return Host.StartAsync();
         }
@@ -91,6 +93,25 @@ namespace GALREVAN.ProjectManagement.Business.Tests
         public Task Intercept(Guid applicationId, PmTask deletedTask, RequestUser actor)
         {
             Deleted.Add((applicationId, deletedTask));
+            return Task.CompletedTask;
+        }
+    }
+
+    public class RecordingTaskSaveInterceptor : ITaskBeforeSaveInterceptor, ITaskAfterSavedInterceptor
+    {
+        public static ConcurrentBag<(string Kind, PmTask OldTask, PmTask NewTask)> Calls { get; } = new();
+
+        public int Order => 0;
+
+        public Task Intercept(PmTask oldTask, PmTask newTask)
+        {
+            Calls.Add(("before", oldTask, newTask));
+            return Task.CompletedTask;
+        }
+
+        public Task Intercept(Guid applicationId, PmTask oldTask, PmTask updatedTask, RequestUser actor)
+        {
+            Calls.Add(("after", oldTask, updatedTask));
             return Task.CompletedTask;
         }
     }

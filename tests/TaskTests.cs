@@ -66,6 +66,21 @@ namespace GALREVAN.ProjectManagement.Business.Tests
         }
 
         [Fact]
+        public async Task SavingATaskRunsTheSaveInterceptors()
+        {
+            var (_, a, _, _) = await SaveTasks();
+            var stored = await _fixture.Call<ITaskRepository, PmTask>(x => x.FindAsync(_app, a.Id));
+            stored.Name = "A2";
+
+            await Tasks(x => x.SaveAsync(_app, stored, _u));
+
+            var calls = RecordingTaskSaveInterceptor.Calls.Where(x => x.NewTask.Id == a.Id).Select(x => (x.Kind, x.OldTask?.Name, x.NewTask.Name)).ToList();
+            Assert.Contains(("after", null, "A"), calls);
+            Assert.Contains(("before", "A", "A2"), calls);
+            Assert.Contains(("after", "A", "A2"), calls);
+        }
+
+        [Fact]
         public async Task APatchChangesOnlyWhatItSets()
         {
             var (project, a, _, _) = await SaveTasks();
