@@ -175,10 +175,17 @@ DELIMITER //
 
 -- Numbers the trees of one table's rows (those whose scopeColumn = scopeValue and that meet extraCondition)
 -- as nested sets: c_left and c_right enclose a row's descendants, c_level is its depth, siblings in Order.
+-- The rows are locked for update first, so that the numbering never upgrades a shared lock that a delete waits on.
 DROP PROCEDURE IF EXISTS NestedSetNumber //
 CREATE PROCEDURE NestedSetNumber(IN tableName VARCHAR(64), IN scopeColumn VARCHAR(64), IN scopeValue CHAR(36), IN extraCondition VARCHAR(255))
 BEGIN
   DECLARE statementText TEXT;
+  START TRANSACTION;
+  SET statementText = CONCAT('SELECT COUNT(*) INTO @nestedSetRows FROM ', tableName,
+    ' WHERE ', scopeColumn, ' = ? AND ', extraCondition, ' FOR UPDATE');
+  PREPARE nestedSetStatement FROM statementText;
+  EXECUTE nestedSetStatement USING scopeValue;
+  DEALLOCATE PREPARE nestedSetStatement;
   SET statementText = CONCAT(
     'UPDATE ', tableName, ' t JOIN (',
     ' WITH RECURSIVE nodes AS (SELECT Id, ParentId, `Order` FROM ', tableName,
@@ -197,6 +204,7 @@ BEGIN
   PREPARE nestedSetStatement FROM statementText;
   EXECUTE nestedSetStatement USING scopeValue;
   DEALLOCATE PREPARE nestedSetStatement;
+  COMMIT;
 END //
 
 DROP PROCEDURE IF EXISTS ProjectReorder //
