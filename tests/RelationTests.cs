@@ -49,6 +49,9 @@ namespace GALREVAN.ProjectManagement.Business.Tests
             var related = await RelatedOf(a.Id, s.Id);
             Assert.Equal(RelationTypeEnums.Task, related.RelationType);
             Assert.Equal("S", related.Task.Name);
+
+            await Tasks(x => x.DeleteAsync(_app, s.Id, _u));
+            Assert.Empty((await Tasks(x => x.FindAsync(_app, a.Id, true, _u))).RelatedTasks);
         }
 
         [Fact]
@@ -117,7 +120,8 @@ namespace GALREVAN.ProjectManagement.Business.Tests
             Assert.Contains(byRef.Id, new[] { a.Id, c.Id });
             Assert.Null(await Tasks(x => x.GetByRef(_app, contract, "Contract", "Pay")));
 
-            await Tasks(x => x.UnlinkTaskExternal(_app, a.Id, _u));
+            Assert.Null((await Tasks(x => x.UnlinkTaskExternal(_app, a.Id, _u))).ObjectAction);
+            Assert.Null((await Tasks(x => x.FindAsync(_app, a.Id, _u))).ObjectAction);
             Assert.Equal(new[] { c.Id }, (await Tasks(x => x.GetListTaskLinkByObjectId(_app, contract))).Content.Select(x => x.Id));
             var error = await Assert.ThrowsAsync<NotFoundException>(() => Tasks(x => x.UnlinkTaskExternal(_app, Guid.NewGuid(), _u)));
             Assert.Equal("TaskNotFound", error.Message);

@@ -136,13 +136,29 @@ namespace GALREVAN.ProjectManagement.Business.Tests
         }
 
         [Fact]
+        public async Task TasksDeletedBackToBackWhileTheTreeIsRenumberedAreAllDeleted()
+        {
+            var project = await _fixture.Call<IProjectService, ProjectViewModel>(x => x.SaveAsync(_app, new PmProject { Code = "MANY" }, _u));
+            for (var round = 0; round < 3; round++)
+            {
+                var tasks = (await Tasks(x => x.SaveAsync(_app, Enumerable.Range(0, 20).Select(i => new PmTask { ProjectId = project.Id, Name = $"T{i}" }).ToList(), _u))).ToList();
+                await PmFixture.Eventually(async () => (await Tasks(x => x.ListByProjectAsync(_app, project.Id))).All(x => x.c_left is not null));
+
+                foreach (var task in tasks)
+                    await Tasks(x => x.DeleteAsync(_app, task.Code, _u));
+
+                Assert.Empty(await Tasks(x => x.ListByProjectAsync(_app, project.Id)));
+            }
+        }
+
+        [Fact]
         public async Task TasksAreDeletedByCodeAndManyWithTheirRelations()
         {
             var (project, a, b, c) = await SaveTasks();
             await WaitForTree(a.Id, 2);
             // Saved and deleted without a background reorder, which would renumber the tree while a delete checks it.
             var others = (await Tasks(x => x.SaveAsync(_app, new[] { "D", "E", "F", "G" }.Select(name => new PmTask { ProjectId = project, Name = name }).ToList(), false, _u))).ToList();
-            var relations = others.Where(x => x.Name != "E")
+            var relations = others
                 .Select(x => new PmTaskRelation { Object1Key = x.Id, Object2Key = c.Id.ToString(), RelationTypeObj = RelationTypeEnums.Dependent });
             await _fixture.Call<ITaskRelationRepository, IEnumerable<PmTaskRelation>>(x => x.SaveAsync(_app, relations.ToList(), _u.UserId));
 

@@ -134,13 +134,17 @@ namespace GALREVAN.ProjectManagement.Business.Tests
         public async Task GeneratingFromATemplateReplacesTheProjectsTasks()
         {
             var t1 = await SaveT1();
-            var project = await _fixture.Call<IProjectService, ProjectViewModel>(x => x.SaveAsync(_app, new PmProject { Code = "FLAT" }, _u));
-            await _fixture.Call<ITaskService, TaskViewModel>(x => x.SaveAsync(_app, new PmTask { ProjectId = project.Id, Name = "Flat" }, _u));
+            var project = await _fixture.Call<IProjectService, ProjectViewModel>(x => x.SaveAsync(_app, new PmProject { Code = "TREE", ProjectTemplateId = t1.Id }, _u));
+            var before = (await _fixture.Call<ITaskService, IEnumerable<PmTask>>(x => x.ListByProjectAsync(_app, project.Id))).ToList();
+            var root = before.Single(x => x.Name == "R");
+            await PmFixture.Eventually(async () =>
+                (await _fixture.Call<ITaskService, IEnumerable<TaskViewModel>>(x => x.GetDescendantsAsync(_app, root.Id, _u)))?.Count() == 2);
 
             await _fixture.Call<IProjectService, IEnumerable<TaskViewModel>>(x => x.GenerateTaskProjectByTemplateAsync(_app, t1.Id, project.Id, _u));
 
             var tasks = await _fixture.Call<ITaskService, IEnumerable<PmTask>>(x => x.ListByProjectAsync(_app, project.Id));
             Assert.Equal(new[] { "C", "R" }, tasks.Select(x => x.Name).OrderBy(x => x));
+            Assert.Empty(tasks.Select(x => x.Id).Intersect(before.Select(x => x.Id)));
             var error = await Assert.ThrowsAsync<NotFoundException>(() =>
                 _fixture.Call<IProjectService, IEnumerable<TaskViewModel>>(x => x.GenerateTaskProjectByTemplateAsync(_app, Guid.NewGuid(), project.Id, _u)));
             Assert.Equal("CannotFindProjectTemplate", error.Message);

@@ -276,6 +276,7 @@ namespace GALREVAN.ProjectManagement.Business
                 throw new InvalidOperationException("TaskContainsChildren");
 
             var deletedTask = await _taskRepository.DeleteAsync(applicationId, taskId, reorder);
+            await _taskRelationRepository.DeleteByTaskAsync(applicationId, deletedTask.Id);
 
             var res = deletedTask;
 
@@ -293,6 +294,7 @@ namespace GALREVAN.ProjectManagement.Business
         public virtual async Task<PmTask> DeleteAsync(Guid applicationId, string taskCode, bool reorder, RequestUser actor)
         {
             var deletedTask = await _taskRepository.DeleteAsync(applicationId, taskCode, reorder);
+            await _taskRelationRepository.DeleteByTaskAsync(applicationId, deletedTask.Id);
 
             var res = deletedTask;
 
@@ -312,7 +314,7 @@ namespace GALREVAN.ProjectManagement.Business
             foreach (var id in deleteIds)
             {
                 var descendants = await _taskRepository.GetDescendantsAsync(applicationId, id);
-                if (descendants.Any(x => x.Id != id))
+                if (descendants.Any(x => x.Id != id && !deleteIds.Contains(x.Id)))
                     throw new InvalidOperationException("TaskContainsChildren");
             }
 

@@ -447,6 +447,7 @@ namespace GALREVAN.ProjectManagement.Business
                 exist.MetadataContent = task.MetadataContent;
                 exist.ObjectId = task.ObjectId;
                 exist.ObjectType = task.ObjectType;
+                exist.ObjectAction = task.ObjectAction;
                 exist.Ref = task.Ref;
                 exist.RootCause = task.RootCause;
                 exist.Solution = task.Solution;
