@@ -70,7 +70,7 @@ namespace GALREVAN.ProjectManagement.Business.Tests
         [Fact]
         public async Task ATaskAloneOrItsChildrenAreExported()
         {
-            var (a, _, _, _) = await Export();
+            var (a, _, _, exp) = await Export();
 
             var one = await Templates(x => x.ExportTaskTemplate(_app, a.Id, new ProjectTemplate { Code = "ONE" }, _u));
             var kids = await Templates(x => x.ExportChilrenToTemplate(_app, a.Id, new ProjectTemplate { Code = "KIDS" }, _u));
@@ -78,6 +78,8 @@ namespace GALREVAN.ProjectManagement.Business.Tests
             Assert.Equal(new[] { "A" }, one.TasksObj.Select(x => x.Name));
             Assert.Equal(new[] { "B", "C" }, kids.TasksObj.Select(x => x.Name).OrderBy(x => x));
             Assert.All(kids.TasksObj, x => Assert.Null(x.ParentId));
+            var again = await Templates(x => x.ExportTaskTemplate(_app, a.Id, new ProjectTemplate { Id = exp.Id }, _u));
+            Assert.Equal(("EXP", "Export", 1), (again.Code, again.Name, again.TasksObj.Count));
         }
 
         [Fact]

@@ -87,6 +87,17 @@ namespace GALREVAN.ProjectManagement.Business.Tests
         }
 
         [Fact]
+        public async Task ASaveOfSomeFieldsKeepsThePriority()
+        {
+            var project = await Save(new PmProject { Code = "PRI", Name = "Alpha", PriorityObj = PmPriorityEnums.High }, _u);
+
+            await Save(new PmProject { Id = project.Id, Name = "Renamed" }, _u);
+
+            var read = await _fixture.Call<IProjectService, ProjectViewModel>(x => x.FindAsync(_app, project.Id, _u));
+            Assert.Equal(("PRI", "Renamed", PmPriorityEnums.High), (read.Code, read.Name, read.PriorityObj));
+        }
+
+        [Fact]
         public async Task AnotherProjectWithTheSameCodeIsRefused()
         {
             await Save(new PmProject { Code = "P1" }, _u);

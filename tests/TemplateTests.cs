@@ -2,6 +2,7 @@ using GALREVAN.Framework.Business;
 using GALREVAN.Framework.Common;
 using GALREVAN.Framework.Common.Exceptions;
 using GALREVAN.ProjectManagement.Entities;
+using GALREVAN.ProjectManagement.Entities.Enums;
 using GALREVAN.ProjectManagement.Models;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
@@ -44,7 +45,7 @@ namespace GALREVAN.ProjectManagement.Business.Tests
             var child = new PmTask { Id = Guid.NewGuid(), Name = "C", ParentId = root.Id, FromDate = TemplateStart, EstimateTime = 1 };
             return Save(new ProjectTemplate
             {
-                Code = "T1", Name = "Template one", FromDate = TemplateStart, EstimateTime = 10,
+                Code = "T1", Name = "Template one", FromDate = TemplateStart, EstimateTime = 10, PriorityObj = PmPriorityEnums.High,
                 ManagementObj = new List<string> { "template-manager" }, TasksObj = new List<PmTask> { root, child }
             });
         }
@@ -56,6 +57,7 @@ namespace GALREVAN.ProjectManagement.Business.Tests
             await Save(new ProjectTemplate { Code = "T1-SUB", Name = "Sub template", ParentId = t1.Id });
 
             Assert.Equal(new[] { "R", "C" }, t1.TasksObj.Select(x => x.Name));
+            Assert.Null(await _fixture.Call<IProjectTemplateService, ProjectTemplate>(x => x.FindAsync(Guid.NewGuid(), t1.Id)));
             Assert.Equal(2, (await _fixture.Call<IProjectTemplateService, ProjectTemplate>(x => x.FindAsync(_app, "T1"))).TasksObj.Count);
             var view = await _fixture.Call<ITemplateModelFactory, TemplateViewModel>(x => x.Create(t1));
             Assert.Equal(new[] { "R", "C" }, view.TemplateContentObj.Select(x => x.Name));
@@ -99,6 +101,9 @@ namespace GALREVAN.ProjectManagement.Business.Tests
             var original = await Find(t1.Id);
             Assert.Equal("T1", original.Code);
             Assert.Equal(t1.TasksObj.Select(x => x.Id), original.TasksObj.Select(x => x.Id));
+            var unknown = await Assert.ThrowsAsync<NotFoundException>(() =>
+                _fixture.Call<IProjectTemplateService, ProjectTemplate>(x => x.CloneAsync(_app, Guid.NewGuid(), new TaskTemplateRequestModel { Code = "T4" }, _u)));
+            Assert.Equal("CannotFindProjectTemplate", unknown.Message);
 
             var t3 = await Save(new ProjectTemplate { Code = "T3" });
             await _fixture.Call<IProjectTemplateService, ProjectTemplate>(x => x.DeleteAsync(_app, t2.Id));
@@ -119,6 +124,7 @@ namespace GALREVAN.ProjectManagement.Business.Tests
 
             Assert.Equal(new[] { "template-manager", _u.UserId.ToString() }, project.ManagementObj);
             Assert.Equal(start.AddDays(10), project.ToDate);
+            Assert.Equal(PmPriorityEnums.High, project.PriorityObj);
             var tasks = (await _fixture.Call<ITaskService, IEnumerable<PmTask>>(x => x.ListByProjectAsync(_app, project.Id))).ToList();
             var root = tasks.Single(x => x.Name == "R");
             var child = tasks.Single(x => x.Name == "C");
@@ -128,6 +134,22 @@ namespace GALREVAN.ProjectManagement.Business.Tests
             Assert.Equal(start.AddDays(3), root.ToDate);
             Assert.Equal(start, child.FromDate);
             Assert.Equal(new[] { "PT-0001", "PT-0002" }, tasks.Select(x => x.Code).OrderBy(x => x));
+        }
+
+        [Fact]
+        public async Task ProjectsSavedTogetherGetTheTemplatesTasksOnce()
+        {
+            var t1 = await SaveT1();
+
+            var project = (await _fixture.Call<IProjectService, IEnumerable<ProjectViewModel>>(x =>
+                x.SaveAsync(_app, new[] { new PmProject { Code = "BATCH", ProjectTemplateId = t1.Id } }, _u))).Single();
+            var tasks = (await _fixture.Call<ITaskService, IEnumerable<PmTask>>(x => x.ListByProjectAsync(_app, project.Id))).Select(x => x.Id).OrderBy(x => x).ToList();
+            Assert.Equal(2, tasks.Count);
+
+            await _fixture.Call<IProjectService, IEnumerable<ProjectViewModel>>(x =>
+                x.SaveAsync(_app, new[] { new PmProject { Id = project.Id, Code = "BATCH", Name = "Renamed", ProjectTemplateId = t1.Id } }, _u));
+            var kept = await _fixture.Call<ITaskService, IEnumerable<PmTask>>(x => x.ListByProjectAsync(_app, project.Id));
+            Assert.Equal(tasks, kept.Select(x => x.Id).OrderBy(x => x));
         }
 
         [Fact]

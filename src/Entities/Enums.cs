@@ -10,9 +10,9 @@ namespace GALREVAN.ProjectManagement.Entities.Enums
 
     public enum PmPriorityEnums
     {
-        Normal = 0,
         Low = 1,
-        High = 2
+        Normal = 2,
+        High = 3
     }
 
     /// <summary>Where a project or task stands against its ToDate.</summary>

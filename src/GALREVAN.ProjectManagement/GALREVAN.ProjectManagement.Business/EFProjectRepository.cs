@@ -153,6 +153,7 @@ namespace GALREVAN.ProjectManagement.Business
             project.LastModifiedOnDate = DateTime.Now;
             _dbContext.Projects.Update(project);
             await _dbContext.SaveChangesAsync();
+            this.InvalidCache(applicationId, project.Id);
             if (reorder)
             {
                 // Re-Order unless we are called from a batch
@@ -179,6 +180,7 @@ namespace GALREVAN.ProjectManagement.Business
             project.LastModifiedOnDate = DateTime.Now;
             _dbContext.Projects.Update(project);
             await _dbContext.SaveChangesAsync();
+            this.InvalidCache(applicationId, project.Id);
             if (reorder)
             {
                 // Re-Order unless we are called from a batch
@@ -203,6 +205,7 @@ namespace GALREVAN.ProjectManagement.Business
             });
             _dbContext.Projects.UpdateRange(find);
             await _dbContext.SaveChangesAsync();
+            find.ForEach(x => this.InvalidCache(applicationId, x.Id));
             if (reorder)
             {
                 // Re-Order unless we are called from a batch
@@ -227,6 +230,7 @@ namespace GALREVAN.ProjectManagement.Business
             });
             _dbContext.Projects.UpdateRange(find);
             await _dbContext.SaveChangesAsync();
+            find.ForEach(x => this.InvalidCache(applicationId, x.Id));
             if (reorder)
             {
                 // Re-Order unless we are called from a batch
@@ -358,7 +362,10 @@ namespace GALREVAN.ProjectManagement.Business
                         find.Order = project.Order.Value;
                     }
                     
-                    find.PriorityObj = project.PriorityObj;
+                    if (project.PriorityObj != null)
+                    {
+                        find.PriorityObj = project.PriorityObj;
+                    }
                     if (project.LabelsObjs != null)
                     {
                         find.LabelsObjs = project.LabelsObjs;

@@ -449,7 +449,10 @@ namespace GALREVAN.ProjectManagement.Business
                         current.Order = (int)project.Order;
                     }
 
-                    current.PriorityObj = project.PriorityObj;
+                    if (project.Priority != 0)
+                    {
+                        current.PriorityObj = project.PriorityObj;
+                    }
 
                     if (project.LabelsObjs != null)
                     {

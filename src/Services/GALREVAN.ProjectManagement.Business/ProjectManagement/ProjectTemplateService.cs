@@ -57,6 +57,10 @@ namespace GALREVAN.ProjectManagement.Business
         public virtual async Task<ProjectTemplate> CloneAsync(Guid applicationId, Guid templateId, TaskTemplateRequestModel model, RequestUser actor)
         {
             var template = await _projectTemplateRepository.FindAsync(applicationId, templateId);
+            if (template == null)
+            {
+                throw new NotFoundException("CannotFindProjectTemplate");
+            }
             var newtemplate = template.Clone();
 
             newtemplate.Code = model.Code;

@@ -35,7 +35,7 @@ namespace GALREVAN.ProjectManagement.Business
         public virtual async Task<ProjectTemplate> FindAsync(Guid applicationId, Guid templateId)
         {
             //generate cache key
-            string cacheKey = BuildCacheKey(templateId);
+            string cacheKey = BuildCacheKey(applicationId, templateId);
 
             //trying get from cache store
             ProjectTemplate? template = await _cacheService.GetOrCreate(cacheKey, async () =>
@@ -215,8 +215,8 @@ namespace GALREVAN.ProjectManagement.Business
                 await ReorderTemplates(applicationId);
             }
             //Invalid cache
-            InvalidCache(template.Id);
-            return template;
+            InvalidCache(applicationId, template.Id);
+            return templateOld ?? template;
         }
 
         public virtual async Task<ProjectTemplate> DeleteAsync(Guid applicationId, Guid templateId)
@@ -235,7 +235,7 @@ namespace GALREVAN.ProjectManagement.Business
             await ReorderTemplates(applicationId);
 
             //Invalid cache
-            InvalidCache(templateId);
+            InvalidCache(applicationId, templateId);
 
             return template;
         }
@@ -256,7 +256,7 @@ namespace GALREVAN.ProjectManagement.Business
             foreach (var item in deleteIds)
             {
                 //Invalid cache
-                InvalidCache(item);
+                InvalidCache(applicationId, item);
             }
             return ListProject;
         }
@@ -286,16 +286,16 @@ namespace GALREVAN.ProjectManagement.Business
             await _dbContext.ExecuteCommand("TemplateReorder", parms);
         }
         #endregion
-        private void InvalidCache(Guid id)
+        private void InvalidCache(Guid applicationId, Guid id)
         {
             //generate cache key
-            string cacheKey = BuildCacheKey(id);
+            string cacheKey = BuildCacheKey(applicationId, id);
             _cacheService.Remove(cacheKey);
         }
 
-        private string BuildCacheKey(Guid id)
+        private string BuildCacheKey(Guid applicationId, Guid id)
         {
-            return $"{Message_CachePrefix}{id}";
+            return $"{Message_CachePrefix}{applicationId}-{id}";
         }
     }
 }

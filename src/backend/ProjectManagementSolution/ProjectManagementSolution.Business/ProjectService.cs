@@ -231,14 +231,14 @@ namespace GALREVAN.ProjectManagement.Business
                         project.ActualTime = projectTemp.ActualTime;
                     }
 
-                    project.PriorityObj = Enum.IsDefined(projectTemp.PriorityObj) ? project.PriorityObj : projectTemp.PriorityObj;
+                    project.PriorityObj = Enum.IsDefined(projectTemp.PriorityObj) ? projectTemp.PriorityObj : project.PriorityObj;
 
                     project.LabelsObjs = projectTemp.LabelsObjs != null && projectTemp.LabelsObjs.Count > 0 ? 
                     projectTemp.LabelsObjs : project.LabelsObjs;
 
                     project.Weight = projectTemp.Weight != null ? projectTemp.Weight : project.Weight;
                     project.Rank = projectTemp.Rank != null ? projectTemp.Rank : project.Rank;
-                    project.StatusObj = Enum.IsDefined(projectTemp.StatusObj) ? project.StatusObj : projectTemp.StatusObj;
+                    project.StatusObj = Enum.IsDefined(projectTemp.StatusObj) ? projectTemp.StatusObj : project.StatusObj;
                     project.MetadataContentObjs = (projectTemp.MetadataContentObjs != null && projectTemp.MetadataContentObjs.Count > 0) ?
                     projectTemp.MetadataContentObjs : project.MetadataContentObjs;
 
@@ -271,6 +271,7 @@ namespace GALREVAN.ProjectManagement.Business
 
         public virtual async Task<IEnumerable<ProjectViewModel>> SaveAsync(Guid applicationId, IEnumerable<PmProject> projects, bool reorder, RequestUser actor)
         {
+            var templateProjects = new List<PmProject>();
             foreach (var project in projects)
             {
                 var exist = await FindByCodeAsync(applicationId, project.Code, actor);
@@ -295,13 +296,17 @@ namespace GALREVAN.ProjectManagement.Business
                 }
                 if (project.ProjectTemplateId != null)
                 {
-                    if (project.ProjectTemplateId != Guid.Empty)
+                    if (project.ProjectTemplateId != Guid.Empty && (await _projectRepository.FindAsync(applicationId, project.Id))?.ProjectTemplateId != project.ProjectTemplateId)
                     {
-                        await GenerateTaskProjectByTemplateAsync(applicationId, project.ProjectTemplateId.Value, project.Id, actor);
+                        templateProjects.Add(project);
                     }
                 }
             }
             var res = await SaveAsyncWithInterceptor(applicationId, projects, reorder, actor);
+            foreach (var project in templateProjects)
+            {
+                await GenerateTaskProjectByTemplateAsync(applicationId, project.ProjectTemplateId.Value, project.Id, actor);
+            }
 
             return await _projectModelFactory.Create(res, true, actor);
         }
@@ -313,6 +318,10 @@ namespace GALREVAN.ProjectManagement.Business
         public virtual async Task<PmProject> CloneAsync(Guid applicationId, Guid projectId, string newProjectCode, RequestUser actor)
         {
             PmProject projectSource = await _projectRepository.FindAsync(applicationId, projectId);
+            if (projectSource == null)
+            {
+                throw new NotFoundException("CannotFindProject");
+            }
             IEnumerable<PmTask> tasks = await _taskService.ListByProjectAsync(applicationId, projectId);
 
             Guid newProjectId = Guid.NewGuid();
@@ -372,7 +381,7 @@ namespace GALREVAN.ProjectManagement.Business
         public virtual async Task<PmProject> DeleteAsync(Guid applicationId, string projectCode, bool reorder, RequestUser actor)
         {
             ProjectViewModel project = await FindByCodeAsync(applicationId, projectCode, actor);
-            IEnumerable<PmProject> projects = await _projectRepository.GetDescendants(applicationId, project.Id);
+            IEnumerable<PmProject> projects = await _projectRepository.GetDescendants(applicationId, project?.Id);
             if (projects != null && projects.Count() > 0 && projects.Any(x => x.Code != projectCode))
             {
                 throw new InvalidOperationException("ProjectContainsChildren");
