@@ -44,6 +44,7 @@ namespace GALREVAN.ProjectManagement.Business.Tests
             var a = (await SaveTasks("A"))[0];
 
             var s = await Tasks(x => x.SaveSubTaskAsync(_app, a.Id, new PmTask { ProjectId = a.ProjectId, Name = "S" }, _u));
+            var s2 = await Tasks(x => x.SaveSubTaskAsync(_app, a.Id, new PmTask { ProjectId = a.ProjectId, Name = "S2" }, _u));
 
             Assert.Equal(a.Id, s.ParentId);
             var related = await RelatedOf(a.Id, s.Id);
@@ -51,7 +52,7 @@ namespace GALREVAN.ProjectManagement.Business.Tests
             Assert.Equal("S", related.Task.Name);
 
             await Tasks(x => x.DeleteAsync(_app, s.Id, _u));
-            Assert.Empty((await Tasks(x => x.FindAsync(_app, a.Id, true, _u))).RelatedTasks);
+            Assert.Equal(new Guid?[] { s2.Id }, (await Tasks(x => x.FindAsync(_app, a.Id, true, _u))).RelatedTasks.Select(x => x.RelationTaskId));
         }
 
         [Fact]
@@ -103,6 +104,23 @@ namespace GALREVAN.ProjectManagement.Business.Tests
         }
 
         [Fact]
+        public async Task ARelationReadByIdStaysInItsApplicationAndIsSavedAgain()
+        {
+            var tasks = await SaveTasks("A", "C");
+            var (a, c) = (tasks[0], tasks[1]);
+            var relationId = Guid.NewGuid();
+            PmTaskRelation[] Relations() => new[] { new PmTaskRelation { Id = relationId, Object1Key = a.Id, Object2Key = c.Id.ToString(), RelationTypeObj = RelationTypeEnums.Dependent } };
+            var stored = await _fixture.Call<ITaskRepository, PmTask>(x => x.FindAsync(_app, a.Id));
+            await Tasks(x => x.SaveAsync(_app, stored, Relations(), _u));
+
+            Assert.NotNull(await _fixture.Call<ITaskRelationRepository, PmTaskRelation>(x => x.FindAsync(_app, relationId)));
+            Assert.Null(await _fixture.Call<ITaskRelationRepository, PmTaskRelation>(x => x.FindAsync(Guid.NewGuid(), relationId)));
+
+            var saved = await Tasks(x => x.SaveAsync(_app, stored, Relations(), _u));
+            Assert.Equal(RelationTypeEnums.Dependent, Assert.Single(saved.RelatedTasks).RelationType);
+        }
+
+        [Fact]
         public async Task TasksAreLinkedToAnOutsideObjectAndUnlinked()
         {
             var tasks = await SaveTasks("A", "C");
@@ -126,9 +144,11 @@ namespace GALREVAN.ProjectManagement.Business.Tests
             var error = await Assert.ThrowsAsync<NotFoundException>(() => Tasks(x => x.UnlinkTaskExternal(_app, Guid.NewGuid(), _u)));
             Assert.Equal("TaskNotFound", error.Message);
 
-            await Tasks(x => x.MarkTaskDone(_app, new TaskExternalLinkModel { ListTaskId = new[] { c.Id } }, _u));
+            await Tasks(x => x.MarkTaskDone(_app, new TaskExternalLinkModel { ObjectId = contract, ObjectAction = "Sign" }, _u));
             Assert.Equal(PmStatusEnums.Done, (await Tasks(x => x.FindAsync(_app, c.Id, _u))).StatusObj);
             Assert.Equal(PmStatusEnums.EditingStatus, (await Tasks(x => x.FindAsync(_app, a.Id, _u))).StatusObj);
+            await Tasks(x => x.MarkTaskDone(_app, new TaskExternalLinkModel { ListTaskId = new[] { a.Id } }, _u));
+            Assert.Equal(PmStatusEnums.Done, (await Tasks(x => x.FindAsync(_app, a.Id, _u))).StatusObj);
         }
     }
 }

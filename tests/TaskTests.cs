@@ -92,6 +92,9 @@ namespace GALREVAN.ProjectManagement.Business.Tests
             Assert.Equal(("A renamed", "PRJ-0001", "first", project), (read.Name, read.Code, read.Description, read.ProjectId.Value));
             Assert.Equal(a.OwnerObj, read.OwnerObj);
             Assert.Equal(a.ACLObject, read.ACLObject);
+            var created = await Tasks(x => x.PatchUpdateAsync(_app, new TaskPatchRequestModel { ProjectId = project, Name = "New" }, _u));
+            Assert.NotEqual(Guid.Empty, created.Id);
+            Assert.Equal("PRJ-0004", created.Code);
         }
 
         [Fact]
@@ -123,6 +126,8 @@ namespace GALREVAN.ProjectManagement.Business.Tests
             Assert.Equal("TaskContainsChildren", error.Message);
             var many = await Assert.ThrowsAsync<InvalidOperationException>(() => Tasks(x => x.DeleteManyAsync(_app, new[] { a.Id }, _u)));
             Assert.Equal("TaskContainsChildren", many.Message);
+            var byCode = await Assert.ThrowsAsync<InvalidOperationException>(() => Tasks(x => x.DeleteAsync(_app, a.Code, _u)));
+            Assert.Equal("TaskContainsChildren", byCode.Message);
 
             await Tasks(x => x.DeleteAsync(_app, b.Id, _u));
             await PmFixture.Eventually(async () =>
@@ -131,8 +136,21 @@ namespace GALREVAN.ProjectManagement.Business.Tests
             await Tasks(x => x.DeleteAsync(_app, a.Id, _u));
 
             Assert.Null(await Tasks(x => x.FindAsync(_app, a.Id, _u)));
+            var gone = await Assert.ThrowsAsync<ArgumentException>(() => Tasks(x => x.DeleteAsync(_app, a.Id, _u)));
+            Assert.Equal("TaskNotFound", gone.Message);
             await PmFixture.Eventually(() => Task.FromResult(
                 new[] { a.Id, b.Id }.All(id => RecordingTaskAfterDeletedInterceptor.Deleted.Any(x => x.ApplicationId == _app && x.Task.Id == id))));
+        }
+
+        [Fact]
+        public async Task APatchThatOnlyMovesATaskRenumbersTheTree()
+        {
+            var (_, a, _, c) = await SaveTasks();
+            await WaitForTree(a.Id, 2);
+
+            await Tasks(x => x.PatchUpdateAsync(_app, new TaskPatchRequestModel { Id = c.Id, ParentId = a.Id }, _u));
+
+            await WaitForTree(a.Id, 3);
         }
 
         [Fact]

@@ -247,6 +247,7 @@ namespace GALREVAN.ProjectManagement.Business
 
             _dbContext.Tasks.RemoveRange(task);
             await _dbContext.SaveChangesAsync();
+            this.InvalidCache(applicationId, task);
 
             if (reorder)
             {
@@ -283,6 +284,7 @@ namespace GALREVAN.ProjectManagement.Business
 
             _dbContext.Tasks.RemoveRange(task);
             await _dbContext.SaveChangesAsync();
+            this.InvalidCache(applicationId, task);
 
             if (reorder)
             {
@@ -367,6 +369,7 @@ namespace GALREVAN.ProjectManagement.Business
                     continue;
                 }
 
+                this.InvalidCache(applicationId, exist);
                 exist.Code = task.Code;
                 exist.Name = task.Name;
                 exist.Description = task.Description;
@@ -690,9 +693,9 @@ namespace GALREVAN.ProjectManagement.Business
             await _dbContext.SaveChangesAsync();
             if (reorder && reorder2)
             {
-                if (tasks.Any(x => x.ProjectId.HasValue))
+                if (updatedTasks.Any(x => x.ProjectId.HasValue))
                 {
-                    var projectIds = tasks.Select(x => x.ProjectId).Distinct();
+                    var projectIds = updatedTasks.Select(x => x.ProjectId).Distinct();
                     foreach (var projectId in projectIds)
                     {
                         BackgroundJob.Enqueue(() => this.ReorderTasks(applicationId, projectId));

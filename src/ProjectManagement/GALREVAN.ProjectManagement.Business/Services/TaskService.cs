@@ -272,7 +272,7 @@ namespace GALREVAN.ProjectManagement.Business
         public virtual async Task<PmTask> DeleteAsync(Guid applicationId, Guid taskId, bool reorder, RequestUser actor)
         {
             var descendants = await _taskRepository.GetDescendantsAsync(applicationId, taskId);
-            if (descendants.Any(x => x.Id != taskId))
+            if (descendants != null && descendants.Any(x => x.Id != taskId))
                 throw new InvalidOperationException("TaskContainsChildren");
 
             var deletedTask = await _taskRepository.DeleteAsync(applicationId, taskId, reorder);
@@ -293,6 +293,10 @@ namespace GALREVAN.ProjectManagement.Business
 
         public virtual async Task<PmTask> DeleteAsync(Guid applicationId, string taskCode, bool reorder, RequestUser actor)
         {
+            var task = await _taskRepository.FindByCodeAsync(applicationId, taskCode);
+            if (task != null && (await _taskRepository.ListByParentTaskAsync(applicationId, task.Id)).Any())
+                throw new InvalidOperationException("TaskContainsChildren");
+
             var deletedTask = await _taskRepository.DeleteAsync(applicationId, taskCode, reorder);
             await _taskRelationRepository.DeleteByTaskAsync(applicationId, deletedTask.Id);
 
@@ -418,7 +422,7 @@ namespace GALREVAN.ProjectManagement.Business
             {
                 oldTasks = (await _taskRepository.ListAllAsync(applicationId, new TaskQueryModel
                 {
-                    StatusObjs = new List<PmStatusEnums> { PmStatusEnums.Done },
+                    StatusObjs = Enum.GetValues<PmStatusEnums>().Where(x => x != PmStatusEnums.Done).ToList(),
                     ObjectId = model.ObjectId,
                     ObjectAction = model.ObjectAction
                 })).ToList();

@@ -410,6 +410,7 @@ namespace GALREVAN.ProjectManagement.Business
 
                 #region ### Update ###
 
+                InvalidCache(applicationId, exist);
                 exist.Code = task.Code;
                 exist.Name = task.Name;
                 exist.Description = task.Description;
@@ -513,7 +514,7 @@ namespace GALREVAN.ProjectManagement.Business
 
                 #region ### Validates ###
 
-                if (!task.Id.HasValue && task.Id == Guid.Empty)
+                if (!task.Id.HasValue || task.Id == Guid.Empty)
                 {
                     if (ignoreIfNotExist)
                     {
@@ -523,7 +524,8 @@ namespace GALREVAN.ProjectManagement.Business
                     task.Id = Guid.NewGuid();
                     createNew = true;
                 }
-                else
+
+                // A new id is not found either: the task is then built from the request
                 {
                     exist = await _dbContext.Tasks.FirstOrDefaultAsync(x => 
                         x.ApplicationId == applicationId && 
@@ -786,9 +788,9 @@ namespace GALREVAN.ProjectManagement.Business
             //reorder
             if (reorder && reorder2)
             {
-                if (tasks.Any(x => x.ProjectId.HasValue))
+                if (updatedTasks.Any(x => x.ProjectId.HasValue))
                 {
-                    foreach (var projectId in tasks.Select(x => x.ProjectId).Distinct())
+                    foreach (var projectId in updatedTasks.Select(x => x.ProjectId).Distinct())
                     {
                         BackgroundJob.Enqueue(() => ReorderTasks(applicationId, projectId));
                     }

@@ -48,7 +48,7 @@ public class TaskRelationRepository : ITaskRelationRepository {
     /// <param name="relationId">关联关系Id</param>
     /// <returns>关联关系</returns>
     public virtual async Task<PmTaskRelation> FindAsync(Guid applicationId, Guid relationId) {
-        var cacheKey = BuildCacheKey(relationId);
+        var cacheKey = BuildCacheKey(applicationId, relationId);
         return await _cacheService.GetOrCreate(cacheKey, async () => {
                                                    return await _dataContext.TaskRelations
                                                                             .FirstOrDefaultAsync(x => x.ApplicationId == applicationId &&
@@ -110,7 +110,7 @@ public class TaskRelationRepository : ITaskRelationRepository {
 
         // 缓存失效
         foreach (var id in relations.Select(x => x.Id)) {
-            InvalidCache(id);
+            InvalidCache(applicationId, id);
         }
 
         return relations;
@@ -126,6 +126,9 @@ public class TaskRelationRepository : ITaskRelationRepository {
                                  .ToListAsync();
         _dataContext.TaskRelations.RemoveRange(list);
         await _dataContext.SaveChangesAsync();
+        foreach (var id in list.Select(x => x.Id)) {
+            InvalidCache(applicationId, id);
+        }
         foreach (var relation in relations) {
             var exist = await FindAsync(applicationId, relation.Id);
             if (exist == null) {
@@ -160,7 +163,7 @@ public class TaskRelationRepository : ITaskRelationRepository {
 
         // 缓存失效
         foreach (var id in relations.Select(x => x.Id)) {
-            InvalidCache(id);
+            InvalidCache(applicationId, id);
         }
 
         return relations;
@@ -178,7 +181,7 @@ public class TaskRelationRepository : ITaskRelationRepository {
 
         // 缓存失效
         foreach (var id in deletedRelations.Select(x => x.Id)) {
-            InvalidCache(id);
+            InvalidCache(applicationId, id);
         }
 
         return deletedRelations;
@@ -201,7 +204,7 @@ public class TaskRelationRepository : ITaskRelationRepository {
 
         // 缓存失效
         foreach (var id in deleteIds) {
-            InvalidCache(id);
+            InvalidCache(applicationId, id);
         }
 
         return deletedRelations;
@@ -210,18 +213,20 @@ public class TaskRelationRepository : ITaskRelationRepository {
     /// <summary>
     /// 构建缓存键
     /// </summary>
+    /// <param name="applicationId">应用ID</param>
     /// <param name="id">实体id</param>
     /// <returns>缓存键</returns>
-    private string BuildCacheKey(Guid id) {
-        return Message_CachePrefix + id.ToString();
+    private string BuildCacheKey(Guid applicationId, Guid id) {
+        return Message_CachePrefix + applicationId.ToString() + "-" + id.ToString();
     }
 
     /// <summary>
     /// 缓存失效
     /// </summary>
+    /// <param name="applicationId">应用ID</param>
     /// <param name="id">实体id</param>
-    private void InvalidCache(Guid id) {
-        var cacheKey = BuildCacheKey(id);
+    private void InvalidCache(Guid applicationId, Guid id) {
+        var cacheKey = BuildCacheKey(applicationId, id);
         _cacheService.Remove(cacheKey);
     }
 }
