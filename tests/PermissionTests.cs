@@ -71,6 +71,17 @@ namespace GALREVAN.ProjectManagement.Business.Tests
         }
 
         [Fact]
+        public void AnActorWithoutARoleListIsRefused()
+        {
+            var noRoles = new RequestUser { UserId = Guid.NewGuid(), ListRoles = null };
+            var foreign = new PmTask { OwnerObj = new List<string> { Guid.NewGuid().ToString() } };
+
+            Assert.False(new AllowAssigneeModifyPermissionValidator().AllowToView(foreign, noRoles));
+            Assert.False(new ManagerIsGodPermissionValidator().AllowToModify(foreign, noRoles));
+            Assert.Empty(new ManagerIsGodPermissionValidation().BuildQueryModel(new TaskQueryModel(), noRoles).ActorInfo);
+        }
+
+        [Fact]
         public void AQueryIsLimitedToTheActorUnlessASuperUserAsks()
         {
             var validator = new ManagerIsGodPermissionValidator();

@@ -269,7 +269,7 @@ namespace GALREVAN.ProjectManagement.Business
             {
                 queryModel.ActorUser = actor.UserId;
                 queryModel.ActorInfo = new List<string>();
-                queryModel.ActorInfo.AddRange(actor.ListRoles);
+                queryModel.ActorInfo.AddRange(actor.ListRoles ?? new List<string>());
             }
             return q;
         }

@@ -104,7 +104,7 @@ namespace GALREVAN.ProjectManagement.Business
                 return true;
             }
             var id = actor.UserId.ToString();
-            List<string> roles = actor.ListRoles;
+            List<string> roles = actor.ListRoles ?? new List<string>();
             if ((entity.OwnerObj?.Count > 0 && entity.OwnerObj.Contains(id))
                    || (entity.ManagementObj?.Count > 0 && entity.ManagementObj.Contains(id))
                    || (entity.SupervisorObj?.Count > 0 && entity.SupervisorObj.Contains(id))
@@ -132,7 +132,7 @@ namespace GALREVAN.ProjectManagement.Business
             }
 
             var id = actor.UserId.ToString();
-            List<string> roles=actor.ListRoles;
+            List<string> roles = actor.ListRoles ?? new List<string>();
             if ((entity.OwnerObj?.Count > 0 && entity.OwnerObj.Contains(id))
                    || (entity.ManagementObj?.Count > 0 && entity.ManagementObj.Contains(id))
                    || (entity.AssigneeObj?.Count > 0 && entity.AssigneeObj.Contains(id))
@@ -155,7 +155,7 @@ namespace GALREVAN.ProjectManagement.Business
             }
             
             var id = actor.UserId.ToString();
-            List<string> roles=actor.ListRoles;
+            List<string> roles = actor.ListRoles ?? new List<string>();
             if ((entity.OwnerObj?.Count > 0 && entity.OwnerObj.Contains(id))
                    || (entity.ManagementObj?.Count > 0 && entity.ManagementObj.Contains(id))
                    || (entity.AssigneeObj?.Count > 0 && entity.AssigneeObj.Contains(id))
@@ -178,7 +178,7 @@ namespace GALREVAN.ProjectManagement.Business
                 return true;
             }
             var id = actor.UserId.ToString();
-            List<string> roles = actor.ListRoles;
+            List<string> roles = actor.ListRoles ?? new List<string>();
             if ((entity.OwnerObj?.Count > 0 && entity.OwnerObj.Contains(id))
                    || (entity.ManagementObj?.Count > 0 && entity.ManagementObj.Contains(id))
                    || (entity.OwnerObj?.Count > 0 && entity.OwnerObj.Intersect(roles).Any())
@@ -199,7 +199,7 @@ namespace GALREVAN.ProjectManagement.Business
                 return true;
             }
             var id = actor.UserId.ToString();
-            List<string> roles = actor.ListRoles;
+            List<string> roles = actor.ListRoles ?? new List<string>();
             if ((entity.OwnerObj?.Count > 0 && entity.OwnerObj.Contains(id))
                    || (entity.AssigneeObj?.Count > 0 && entity.AssigneeObj.Contains(id))
                    || (entity.ManagementObj?.Count > 0 && entity.ManagementObj.Contains(id))
@@ -222,7 +222,7 @@ namespace GALREVAN.ProjectManagement.Business
                 return true;
             }
             var id = actor.UserId.ToString();
-            List<string> roles = actor.ListRoles;
+            List<string> roles = actor.ListRoles ?? new List<string>();
             if ((entity.OwnerObj?.Count > 0 && entity.OwnerObj.Contains(id))
                    || (entity.AssigneeObj?.Count > 0 && entity.AssigneeObj.Contains(id))
                    || (entity.ManagementObj?.Count > 0 && entity.ManagementObj.Contains(id))
@@ -245,7 +245,7 @@ namespace GALREVAN.ProjectManagement.Business
                 return true;
             }
             var id = actor.UserId.ToString();
-            List<string> roles = actor.ListRoles;
+            List<string> roles = actor.ListRoles ?? new List<string>();
             if ((entity.OwnerObj?.Count > 0 && entity.OwnerObj.Contains(id))
                    || (entity.AssigneeObj?.Count > 0 && entity.AssigneeObj.Contains(id))
                    || (entity.ManagementObj?.Count > 0 && entity.ManagementObj.Contains(id))
@@ -268,7 +268,7 @@ namespace GALREVAN.ProjectManagement.Business
                 return true;
             }
             var id = actor.UserId.ToString();
-            List<string> roles = actor.ListRoles;
+            List<string> roles = actor.ListRoles ?? new List<string>();
             if ((entity.OwnerObj?.Count > 0 && entity.OwnerObj.Contains(id))
                    || (entity.ManagementObj?.Count > 0 && entity.ManagementObj.Contains(id))
                    || (entity.ManagementObj?.Count > 0 && entity.ManagementObj.Intersect(roles).Any())
@@ -289,7 +289,7 @@ namespace GALREVAN.ProjectManagement.Business
                 return true;
             }
             var id = actor.UserId.ToString();
-            List<string> roles = actor.ListRoles;
+            List<string> roles = actor.ListRoles ?? new List<string>();
             if ((entity.OwnerObj?.Count > 0 && entity.OwnerObj.Contains(id))
                    || (entity.AssigneeObj?.Count > 0 && entity.AssigneeObj.Contains(id))
                    || (entity.ManagementObj?.Count > 0 && entity.ManagementObj.Contains(id))
@@ -312,7 +312,7 @@ namespace GALREVAN.ProjectManagement.Business
                 return true;
             }
             var id = actor.UserId.ToString();
-            List<string> roles = actor.ListRoles;
+            List<string> roles = actor.ListRoles ?? new List<string>();
             if ((entity.OwnerObj?.Count > 0 && entity.OwnerObj.Contains(id))
                    || (entity.ManagementObj?.Count > 0 && entity.ManagementObj.Contains(id))
                    || (entity.OwnerObj?.Count > 0 && entity.OwnerObj.Intersect(roles).Any())
@@ -332,7 +332,7 @@ namespace GALREVAN.ProjectManagement.Business
                 return true;
             }
             var id = actor.UserId.ToString();
-            List<string> roles = actor.ListRoles;
+            List<string> roles = actor.ListRoles ?? new List<string>();
             if ((entity.OwnerObj?.Count > 0 && entity.OwnerObj.Contains(id))
                    || (entity.AssigneeObj?.Count > 0 && entity.AssigneeObj.Contains(id))
                    || (entity.ManagementObj?.Count > 0 && entity.ManagementObj.Contains(id))

@@ -9,7 +9,7 @@ namespace GALREVAN.ProjectManagement.Business
             if (IsPmSupervisor(actor)) return true;
 
             var actorId = actor.UserId.ToString();
-            var listRoles = actor.ListRoles;
+            var listRoles = actor.ListRoles ?? new List<string>();
 
             if (entity.OwnerObj?.Count > 0 && entity.OwnerObj.Contains(actorId)) return true;
             if (entity.ManagementObj?.Count > 0 && entity.ManagementObj.Contains(actorId)) return true;
@@ -32,7 +32,7 @@ namespace GALREVAN.ProjectManagement.Business
             if (IsPmAdmin(actor)) return true;
 
             var actorId = actor.UserId.ToString();
-            var listRoles = actor.ListRoles;
+            var listRoles = actor.ListRoles ?? new List<string>();
 
             if (entity.OwnerObj?.Count > 0 && entity.OwnerObj.Contains(actorId)) return true;
             if (entity.ManagementObj?.Count > 0 && entity.ManagementObj.Contains(actorId)) return true;
@@ -48,7 +48,7 @@ namespace GALREVAN.ProjectManagement.Business
             if (actor.ListRights.Contains(190617.ToString("X"))) return true;
 
             var actorId = actor.UserId.ToString();
-            var listRoles = actor.ListRoles;
+            var listRoles = actor.ListRoles ?? new List<string>();
 
             if (entity.OwnerObj?.Count > 0 && entity.OwnerObj.Contains(actorId)) return true;
             if (entity.AssigneeObj?.Count > 0 && entity.AssigneeObj.Contains(actorId)) return true;
@@ -65,7 +65,7 @@ namespace GALREVAN.ProjectManagement.Business
             if (IsPmAdmin(actor)) return true;
 
             var actorId = actor.UserId.ToString();
-            var listRoles = actor.ListRoles;
+            var listRoles = actor.ListRoles ?? new List<string>();
 
             if (entity.OwnerObj?.Count > 0 && entity.OwnerObj.Contains(actorId)) return true;
             if (entity.ManagementObj?.Count > 0 && entity.ManagementObj.Contains(actorId)) return true;
@@ -79,7 +79,7 @@ namespace GALREVAN.ProjectManagement.Business
             if (IsPmAdmin(actor)) return true;
 
             var actorId = actor.UserId.ToString();
-            var listRoles = actor.ListRoles;
+            var listRoles = actor.ListRoles ?? new List<string>();
 
             if (entity.OwnerObj?.Count > 0 && entity.OwnerObj.Contains(actorId)) return true;
             if (entity.AssigneeObj?.Count > 0 && entity.AssigneeObj.Contains(actorId)) return true;
@@ -95,7 +95,7 @@ namespace GALREVAN.ProjectManagement.Business
             if (IsPmAdmin(actor)) return true;
 
             var actorId = actor.UserId.ToString();
-            var listRoles = actor.ListRoles;
+            var listRoles = actor.ListRoles ?? new List<string>();
 
             if (entity.OwnerObj?.Count > 0 && entity.OwnerObj.Contains(actorId)) return true;
             if (entity.AssigneeObj?.Count > 0 && entity.AssigneeObj.Contains(actorId)) return true;
@@ -111,7 +111,7 @@ namespace GALREVAN.ProjectManagement.Business
             if (IsPmAdmin(actor)) return true;
 
             var actorId = actor.UserId.ToString();
-            var listRoles = actor.ListRoles;
+            var listRoles = actor.ListRoles ?? new List<string>();
 
             if (entity.OwnerObj?.Count > 0 && entity.OwnerObj.Contains(actorId)) return true;
             if (entity.AssigneeObj?.Count > 0 && entity.AssigneeObj.Contains(actorId)) return true;
@@ -127,7 +127,7 @@ namespace GALREVAN.ProjectManagement.Business
             if (IsPmAdmin(actor)) return true;
 
             var actorId = actor.UserId.ToString();
-            var listRoles = actor.ListRoles;
+            var listRoles = actor.ListRoles ?? new List<string>();
 
             if (entity.OwnerObj?.Count > 0 && entity.OwnerObj.Contains(actorId)) return true;
             if (entity.ManagementObj?.Count > 0 && entity.ManagementObj.Contains(actorId)) return true;
@@ -142,7 +142,7 @@ namespace GALREVAN.ProjectManagement.Business
             if (IsPmAdmin(actor)) return true;
 
             var actorId = actor.UserId.ToString();
-            var listRoles = actor.ListRoles;
+            var listRoles = actor.ListRoles ?? new List<string>();
 
             if (entity.OwnerObj?.Count > 0 && entity.OwnerObj.Contains(actorId)) return true;
             if (entity.ManagementObj?.Count > 0 && entity.ManagementObj.Contains(actorId)) return true;
@@ -157,7 +157,7 @@ namespace GALREVAN.ProjectManagement.Business
             if (IsPmAdmin(actor)) return true;
 
             var actorId = actor.UserId.ToString();
-            var listRoles = actor.ListRoles;
+            var listRoles = actor.ListRoles ?? new List<string>();
 
             if (entity.OwnerObj?.Count > 0 && entity.OwnerObj.Contains(actorId)) return true;
             if (entity.ManagementObj?.Count > 0 && entity.ManagementObj.Contains(actorId)) return true;
@@ -171,7 +171,7 @@ namespace GALREVAN.ProjectManagement.Business
             if (IsPmAdmin(actor)) return true;
 
             var actorId = actor.UserId.ToString();
-            var listRoles = actor.ListRoles;
+            var listRoles = actor.ListRoles ?? new List<string>();
 
             if (entity.OwnerObj?.Count > 0 && entity.OwnerObj.Contains(actorId)) return true;
             if (entity.AssigneeObj?.Count > 0 && entity.AssigneeObj.Contains(actorId)) return true;
