@@ -524,31 +524,30 @@ namespace GALREVAN.ProjectManagement.Business
                     task.Id = Guid.NewGuid();
                     createNew = true;
                 }
-
-                // A new id is not found either: the task is then built from the request
+                else
                 {
                     exist = await _dbContext.Tasks.FirstOrDefaultAsync(x => 
                         x.ApplicationId == applicationId && 
                         x.Id == task.Id);
+                }
 
-                    if (exist is null)
+                if (exist is null)
+                {
+                    if (ignoreIfNotExist)
                     {
-                        if (ignoreIfNotExist)
-                        {
-                            continue;
-                        }
-
-                        createNew = true;
-
-                        exist = task.AutoMap<TaskPatchRequestModel, PmTask>();
-
-                        if (actorId is not null)
-                        {
-                            exist.CreatedByUserId = actorId;
-                        }
-
-                        exist.CreatedOnDate = DateTime.Now;
+                        continue;
                     }
+
+                    createNew = true;
+
+                    exist = task.AutoMap<TaskPatchRequestModel, PmTask>();
+
+                    if (actorId is not null)
+                    {
+                        exist.CreatedByUserId = actorId;
+                    }
+
+                    exist.CreatedOnDate = DateTime.Now;
                 }
 
                 #endregion
