@@ -52,12 +52,12 @@ namespace GALREVAN.ProjectManagement.Business
             }
             else
             {
-                var dbSetings = configuration.GetSection("ProjectManagementDbSettings").Get<ProjectManagementDbSettings>();
-                if (dbSetings == null || string.IsNullOrWhiteSpace(dbSetings.ConnectionString))
+                var dbSettings = configuration.GetSection("ProjectManagementDbSettings").Get<ProjectManagementDbSettings>();
+                if (dbSettings == null || string.IsNullOrWhiteSpace(dbSettings.ConnectionString))
                 {
-                    dbSetings = configuration.GetSection("DbSettings").Get<ProjectManagementDbSettings>();
+                    dbSettings = configuration.GetSection("DbSettings").Get<ProjectManagementDbSettings>();
                 }
-                services.AddDbContextPool<ProjectMngDbContext>(x => x.UseSqlServer(dbSetings.ConnectionString), 1024);
+                services.AddDbContextPool<ProjectMngDbContext>(x => x.UseSqlServer(dbSettings.ConnectionString), 1024);
             }
 
             return services;

@@ -247,7 +247,7 @@ namespace GALREVAN.ProjectManagement.Business
         public virtual async Task<IEnumerable<PMProject>> SaveAsync(Guid applicationId, IEnumerable<PMProject> projects, bool reorder, Guid? actorId)
         {
             var updated = new List<PMProject>();
-            bool reorder2 = false;
+            bool needsReorder = false;
             foreach(var project in projects)
             {
                 var find = await _dbContext.Projects.Where(p => p.ApplicationId == applicationId && p.Id == project.Id).FirstOrDefaultAsync();
@@ -271,7 +271,7 @@ namespace GALREVAN.ProjectManagement.Business
                     }                    
                     _dbContext.Projects.Add(project);
                     updated.Add(project);
-                    reorder2 = true; // New record
+                    needsReorder = true; // New record
                 } else
                 {
                     //Update
@@ -358,7 +358,7 @@ namespace GALREVAN.ProjectManagement.Business
 
                     if (project.Order != null)
                     {
-                        reorder2 = true; // Order changed
+                        needsReorder = true; // Order changed
                         find.Order = project.Order.Value;
                     }
                     
@@ -413,7 +413,7 @@ namespace GALREVAN.ProjectManagement.Business
                     if (find.ParentId != project.ParentId)
                     {
                         find.ParentId = project.ParentId;
-                        reorder2 = true; // Order changed
+                        needsReorder = true; // Order changed
                     }
 
                     find.IsDeleted = false;
@@ -431,7 +431,7 @@ namespace GALREVAN.ProjectManagement.Business
             {
                 this.InvalidCache(applicationId, project.Id);
             }
-            if (reorder && reorder2)
+            if (reorder && needsReorder)
             {
                 // Re-Order unless we are called from a batch and we will only re-order if we've changed the parent or created a new record
                 BackgroundJob.Enqueue(() => this.ReorderProjects(applicationId));

@@ -471,7 +471,7 @@ namespace GALREVAN.ProjectManagement.Business
         {
             var updatedTasks = new List<PMTask>();
 
-            var reorder2 = false;
+            var needsReorder = false;
 
             foreach (var task in tasks)
             {
@@ -572,7 +572,7 @@ namespace GALREVAN.ProjectManagement.Business
                 if (task.ParentId.HasValue && task.ParentId != exist.ParentId)
                 {
                     exist.ParentId = task.ParentId;
-                    reorder2 = true;
+                    needsReorder = true;
                 }
                 #endregion
 
@@ -691,7 +691,7 @@ namespace GALREVAN.ProjectManagement.Business
             }
 
             await _dbContext.SaveChangesAsync();
-            if (reorder && reorder2)
+            if (reorder && needsReorder)
             {
                 if (updatedTasks.Any(x => x.ProjectId.HasValue))
                 {

@@ -10,10 +10,10 @@ using GALREVAN.ProjectManagement.Models;
 namespace GALREVAN.ProjectManagement.Business;
 public class ProjectModelFactory : PmBaseModelFactory, IProjectModelFactory
 {
-    private readonly IPermissionValidator _permissionValidation;
-    public ProjectModelFactory(IPermissionValidator permissionValidation)
+    private readonly IPermissionValidator _permissionValidator;
+    public ProjectModelFactory(IPermissionValidator permissionValidator)
     {
-        _permissionValidation = permissionValidation;
+        _permissionValidator = permissionValidator;
     }
 
     public async Task<ProjectViewModel> Create(PmProject project)
@@ -35,7 +35,7 @@ public class ProjectModelFactory : PmBaseModelFactory, IProjectModelFactory
         }
         if (actor != null)
         {
-            _permissionValidation.SetModelPermission(projectViewModel, actor);
+            _permissionValidator.SetModelPermission(projectViewModel, actor);
         }
         return await Task.FromResult(projectViewModel);
     }

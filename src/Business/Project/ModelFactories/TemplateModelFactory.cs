@@ -21,15 +21,15 @@ namespace GALREVAN.ProjectManagement.Business
 
         public async Task<IEnumerable<TemplateViewModel>> Create(IEnumerable<ProjectTemplate> templates)
         {
-            var list_tasks = await templates.SelectAsync(async x => await Create(x));
-            return list_tasks.ToList();
+            var viewModels = await templates.SelectAsync(async x => await Create(x));
+            return viewModels.ToList();
         }
 
         public async Task<Pagination<TemplateViewModel>> Create(Pagination<ProjectTemplate> tempPage)
         {
             var res = new Pagination<TemplateViewModel>(tempPage.TotalRecords, tempPage.CurrentPage, tempPage.PageSize);
-            var task = await tempPage.Content.SelectAsync(async x => await Create(x));
-            res.Content = task.ToList();
+            var viewModels = await tempPage.Content.SelectAsync(async x => await Create(x));
+            res.Content = viewModels.ToList();
             return res;
         }
 

@@ -327,7 +327,7 @@ namespace GALREVAN.ProjectManagement.Business
         public virtual async Task<IEnumerable<PmProject>> SaveAsync(Guid applicationId, IEnumerable<PmProject> projects, bool reorder, Guid? actorId)
         {
             var updated = new List<PmProject>();
-            var reorder2 = false;
+            var needsReorder = false;
 
             foreach (var project in projects)
             {
@@ -359,7 +359,7 @@ namespace GALREVAN.ProjectManagement.Business
                     this._dbContext.Projects.Add(project);
                     updated.Add(project);
 
-                    reorder2 = true;
+                    needsReorder = true;
                 }
                 else
                 {
@@ -445,7 +445,7 @@ namespace GALREVAN.ProjectManagement.Business
 
                     if (project.Order != null)
                     {
-                        reorder2 = true;
+                        needsReorder = true;
                         current.Order = (int)project.Order;
                     }
 
@@ -517,7 +517,7 @@ namespace GALREVAN.ProjectManagement.Business
                     if (current.ParentId != project.ParentId)
                     {
                         current.ParentId = project.ParentId;
-                        reorder2 = true;
+                        needsReorder = true;
                     }
 
                     current.IsDeleted = false;
@@ -543,7 +543,7 @@ namespace GALREVAN.ProjectManagement.Business
                 InvalidCache(applicationId, item.Id);
             }
 
-            if (reorder && reorder2)
+            if (reorder && needsReorder)
             {
                 BackgroundJob.Enqueue(() => ReorderProjects(applicationId));
             }

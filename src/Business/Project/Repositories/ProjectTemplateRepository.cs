@@ -19,8 +19,8 @@ namespace GALREVAN.ProjectManagement.Business
 {
     public class ProjectTemplateRepository : IProjectTemplateRepository
     {
-        #region Contructor
-        private const string Message_CachePrefix = "template-";
+        #region Constructor
+        private const string CachePrefix = "template-";
         private readonly ProjectMngDbContext _dbContext;
         private readonly ICacheService _cacheService;
 
@@ -49,8 +49,8 @@ namespace GALREVAN.ProjectManagement.Business
 
         public virtual async Task<ProjectTemplate> FindAsync(Guid applicationId, string templateCode)
         {
-            ProjectTemplate? pro = await _dbContext.ProjectTemplates.AsNoTracking().FirstOrDefaultAsync(x => x.ApplicationId == applicationId && x.Code == templateCode);
-            return pro != null ? await FindAsync(applicationId, pro.Id) : null;
+            ProjectTemplate? template = await _dbContext.ProjectTemplates.AsNoTracking().FirstOrDefaultAsync(x => x.ApplicationId == applicationId && x.Code == templateCode);
+            return template != null ? await FindAsync(applicationId, template.Id) : null;
         }
 
         public virtual async Task<Pagination<ProjectTemplate>> GetAllAsync(Guid applicationId, TemplateQueryModel q)
@@ -243,10 +243,10 @@ namespace GALREVAN.ProjectManagement.Business
         public virtual async Task<List<ProjectTemplate>> DeleteManyAsync(Guid applicationId, Guid[] deleteIds)
         {
             //get project templates
-            var ListProject = await _dbContext.ProjectTemplates.Where(p => p.ApplicationId == applicationId && deleteIds.Contains(p.Id)).ToListAsync();
+            var templates = await _dbContext.ProjectTemplates.Where(p => p.ApplicationId == applicationId && deleteIds.Contains(p.Id)).ToListAsync();
 
             //remove project template                
-            _dbContext.ProjectTemplates.RemoveRange(ListProject);
+            _dbContext.ProjectTemplates.RemoveRange(templates);
 
             //save db
             await _dbContext.SaveChangesAsync();
@@ -258,7 +258,7 @@ namespace GALREVAN.ProjectManagement.Business
                 //Invalid cache
                 InvalidCache(applicationId, item);
             }
-            return ListProject;
+            return templates;
         }
 
         public virtual async Task<bool> IsCodeExist(Guid applicationId, string templateCode, Guid? templateId)
@@ -295,7 +295,7 @@ namespace GALREVAN.ProjectManagement.Business
 
         private string BuildCacheKey(Guid applicationId, Guid id)
         {
-            return $"{Message_CachePrefix}{applicationId}-{id}";
+            return $"{CachePrefix}{applicationId}-{id}";
         }
     }
 }

@@ -31,8 +31,8 @@ namespace GALREVAN.ProjectManagement.Business
             IEnumerable<IProjectBeforeSaveInterceptor> projectBeforeSaveInterceptors,
             IEnumerable<IProjectAfterSavedInterceptor> projectAfterSavedInterceptors,
             IEnumerable<IProjectAfterDeleteInterceptor> projectAfterDeleteInterceptors,
-            IPermissionValidator permissionValidation,
-            ILogger<ProjectService> logger) : base(permissionValidation, logger)
+            IPermissionValidator permissionValidator,
+            ILogger<ProjectService> logger) : base(permissionValidator, logger)
         {
             _projectRepository = projectRepository;
             _taskService = taskService;
@@ -440,7 +440,7 @@ namespace GALREVAN.ProjectManagement.Business
 
         #endregion
 
-        #region PrivateFunctions        
+        #region Tasks from a template
 
         public virtual async Task<IEnumerable<TaskViewModel>> GenerateTaskProjectByTemplateAsync(Guid applicationId, PmProject project, ProjectTemplate projectTemp, RequestUser actor)
         {

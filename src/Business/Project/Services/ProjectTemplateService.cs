@@ -50,9 +50,9 @@ namespace GALREVAN.ProjectManagement.Business
         }
         public virtual async Task<ProjectTemplate> SaveAsync(Guid applicationId, ProjectTemplate template, RequestUser actor)
         {
-            var temp = await _projectTemplateRepository.SaveAsync(applicationId, template, actor.UserId);
+            var savedTemplate = await _projectTemplateRepository.SaveAsync(applicationId, template, actor.UserId);
 
-            return await FindAsync(applicationId, temp.Id);
+            return await FindAsync(applicationId, savedTemplate.Id);
         }
         public virtual async Task<ProjectTemplate> CloneAsync(Guid applicationId, Guid templateId, TaskTemplateRequestModel model, RequestUser actor)
         {
@@ -61,13 +61,13 @@ namespace GALREVAN.ProjectManagement.Business
             {
                 throw new NotFoundException("CannotFindProjectTemplate");
             }
-            var newtemplate = template.Clone();
+            var newTemplate = template.Clone();
 
-            newtemplate.Code = model.Code;
-            newtemplate.ParentId = model.ParentId;
-            newtemplate.Id = Guid.NewGuid();
+            newTemplate.Code = model.Code;
+            newTemplate.ParentId = model.ParentId;
+            newTemplate.Id = Guid.NewGuid();
 
-            return await _projectTemplateRepository.SaveAsync(applicationId, newtemplate, actor.UserId);
+            return await _projectTemplateRepository.SaveAsync(applicationId, newTemplate, actor.UserId);
         }
 
         public virtual async Task<ProjectTemplate> DeleteAsync(Guid applicationId, Guid templateId)
@@ -84,7 +84,7 @@ namespace GALREVAN.ProjectManagement.Business
         {
             var tempTasks = new List<PmTask>();
 
-            var parentTask = await GetParentTaskTemplte(applicationId, taskId);
+            var parentTask = await GetParentTaskTemplate(applicationId, taskId);
             tempTasks.Add(parentTask);
             var childrenTasks = await _taskRepository.ListByParentTaskAsync(applicationId, taskId);
 
@@ -103,7 +103,7 @@ namespace GALREVAN.ProjectManagement.Business
         {
             var tempTasks = new List<PmTask>();
 
-            var parentTask = await GetParentTaskTemplte(applicationId, taskId);
+            var parentTask = await GetParentTaskTemplate(applicationId, taskId);
             tempTasks.Add(parentTask);
 
             await ConvertTaskToTemplate(applicationId, tempTasks);
@@ -200,8 +200,8 @@ namespace GALREVAN.ProjectManagement.Business
 
                 }
 
-                var loops = tasks.Where(w => w.ParentId == task.Id);
-                foreach (var child in loops)
+                var children = tasks.Where(w => w.ParentId == task.Id);
+                foreach (var child in children)
                 {
                     child.ParentId = newId;
                 }
@@ -234,8 +234,8 @@ namespace GALREVAN.ProjectManagement.Business
             {
                 var newId = Guid.NewGuid();
                 var originalId = task.Id;
-                var loops = tasks.Where(w => w.ParentId == task.Id);
-                foreach (var child in loops)
+                var children = tasks.Where(w => w.ParentId == task.Id);
+                foreach (var child in children)
                 {
                     child.ParentId = newId;
                 }
@@ -260,7 +260,7 @@ namespace GALREVAN.ProjectManagement.Business
             await _fileManagementClient.AddFileRelations(applicationId, fileObjectsRelations);
         }
 
-        private async Task<PmTask> GetParentTaskTemplte(Guid applicationId, Guid parentTaskId)
+        private async Task<PmTask> GetParentTaskTemplate(Guid applicationId, Guid parentTaskId)
         {
             var parentTask = await _taskRepository.FindAsync(applicationId, parentTaskId);
             if (parentTask == null)

@@ -8,7 +8,7 @@ namespace GALREVAN.ProjectManagement.Business
 {
     public class PermissionValidatorResolver : IPermissionValidatorResolver
     {
-        private const string Message_PermissionValidatorKey = "PermissionValidator";
+        private const string PermissionValidatorSettingKey = "PermissionValidator";
 
         private readonly IConfiguration _configuration;
         private readonly IEnumerable<IPermissionValidator> _permissionValidators;
@@ -21,7 +21,7 @@ namespace GALREVAN.ProjectManagement.Business
 
         public virtual async Task<IPermissionValidator> GetPermissionValidator(string applicationId)
         {
-            var validatorName = _configuration.GetSetting<string>(applicationId, Message_PermissionValidatorKey);
+            var validatorName = _configuration.GetSetting<string>(applicationId, PermissionValidatorSettingKey);
 
             if (string.IsNullOrWhiteSpace(validatorName)) validatorName = nameof(ManagerIsGodPermissionValidator);
 

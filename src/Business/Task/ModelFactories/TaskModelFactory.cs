@@ -293,15 +293,15 @@ namespace GALREVAN.ProjectManagement.Business
         /// <returns></returns>
         public async Task<PmTask> ConvertToPmTask(TaskBaseModel model)
         {
-            PmTask tas = PmMapperUtils.PmTaskMapper().Map<TaskBaseModel, PmTask>(model);
-            if (tas.MetadataContentObjs != null && tas.MetadataContentObjs.Any())
+            PmTask task = PmMapperUtils.PmTaskMapper().Map<TaskBaseModel, PmTask>(model);
+            if (task.MetadataContentObjs != null && task.MetadataContentObjs.Any())
             {
-                foreach (var item in tas.MetadataContentObjs.Where(x => x.Id == Guid.Empty))
+                foreach (var item in task.MetadataContentObjs.Where(x => x.Id == Guid.Empty))
                 {
                     item.Id = Guid.NewGuid();
                 }
             }
-            return await Task.FromResult(tas);
+            return await Task.FromResult(task);
         }
 
         /// <summary>

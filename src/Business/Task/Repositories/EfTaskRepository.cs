@@ -94,11 +94,11 @@ namespace GALREVAN.ProjectManagement.Business
                 orderBySql = q.Sort;
             }
 
-            var projects = await query.GetPagedAsync(q.CurrentPage.Value, q.PageSize.Value, orderBySql);
+            var tasks = await query.GetPagedAsync(q.CurrentPage.Value, q.PageSize.Value, orderBySql);
             
             #endregion
             
-            return projects;
+            return tasks;
         }
 
         /// <inheritdoc />
@@ -505,7 +505,7 @@ namespace GALREVAN.ProjectManagement.Business
         public virtual async Task<IEnumerable<PmTask>> PatchUpdateAsync(Guid applicationId, IEnumerable<TaskPatchRequestModel> tasks, bool ignoreIfNotExist, bool reorder, Guid? actorId)
         {
             var updatedTasks = new List<PmTask>();
-            bool reorder2 = false;
+            bool needsReorder = false;
 
             foreach (var task in tasks)
             {
@@ -645,7 +645,7 @@ namespace GALREVAN.ProjectManagement.Business
                     {
                         exist.ParentId = task.ParentId;
 
-                        reorder2 = true;
+                        needsReorder = true;
                     }
                 }
 
@@ -785,7 +785,7 @@ namespace GALREVAN.ProjectManagement.Business
             await _dbContext.SaveChangesAsync();
 
             //reorder
-            if (reorder && reorder2)
+            if (reorder && needsReorder)
             {
                 if (updatedTasks.Any(x => x.ProjectId.HasValue))
                 {
@@ -819,11 +819,11 @@ namespace GALREVAN.ProjectManagement.Business
             _dbContext.Tasks.RemoveRange(deletedTasks);
             await _dbContext.SaveChangesAsync();
 
-            var projects = deletedTasks.Select(x => x.ProjectId).Distinct();
+            var projectIds = deletedTasks.Select(x => x.ProjectId).Distinct();
 
             if (reorder)
             {
-                foreach (var projectId in projects)
+                foreach (var projectId in projectIds)
                 {
                     BackgroundJob.Enqueue(() => ReorderTasks(applicationId, projectId));
                 }
@@ -851,11 +851,11 @@ namespace GALREVAN.ProjectManagement.Business
             _dbContext.Tasks.RemoveRange(deletedTasks);
             await _dbContext.SaveChangesAsync();
 
-            var projects = deletedTasks.Select(x => x.ProjectId).Distinct();
+            var projectIds = deletedTasks.Select(x => x.ProjectId).Distinct();
 
             if (reorder)
             {
-                foreach (var projectId in projects)
+                foreach (var projectId in projectIds)
                 {
                     BackgroundJob.Enqueue(() => ReorderTasks(applicationId, projectId));
                 }

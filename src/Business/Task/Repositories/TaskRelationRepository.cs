@@ -9,7 +9,7 @@ namespace GALREVAN.ProjectManagement.Business;
 /// PmTaskRelation 仓储实现
 /// </summary>
 public class TaskRelationRepository : ITaskRelationRepository {
-    private const string Message_CachePrefix = "task-relation-";
+    private const string CachePrefix = "task-relation-";
     private readonly ProjectMngDbContext _dataContext;
     private readonly ICacheService _cacheService;
 
@@ -71,10 +71,10 @@ public class TaskRelationRepository : ITaskRelationRepository {
         Guid applicationId, IEnumerable<PmTaskRelation> relations, Guid actorId) {
         // 先批量删除旧的关联关系
         var taskIds = relations.Select(x => x.Object1Key);
-        var list = await _dataContext.TaskRelations
+        var oldRelations = await _dataContext.TaskRelations
                                  .Where(x => x.ApplicationId == applicationId && taskIds.Contains(x.Id))
                                  .ToListAsync();
-        _dataContext.TaskRelations.RemoveRange(list);
+        _dataContext.TaskRelations.RemoveRange(oldRelations);
 
         foreach (var relation in relations) {
             var exist = await FindAsync(applicationId, relation.Id);
@@ -120,13 +120,13 @@ public class TaskRelationRepository : ITaskRelationRepository {
     public virtual async Task<IEnumerable<PmTaskRelation>> SaveAsync(
         Guid applicationId, IEnumerable<PmTaskRelation> relations, Guid taskId, Guid actorId) {
         // 先批量删除旧的关联关系
-        var list = await _dataContext.TaskRelations
+        var oldRelations = await _dataContext.TaskRelations
                                  .Where(x => x.ApplicationId == applicationId &&
                                              (x.Object1Key == taskId || x.Object2Key == taskId.ToString()))
                                  .ToListAsync();
-        _dataContext.TaskRelations.RemoveRange(list);
+        _dataContext.TaskRelations.RemoveRange(oldRelations);
         await _dataContext.SaveChangesAsync();
-        foreach (var id in list.Select(x => x.Id)) {
+        foreach (var id in oldRelations.Select(x => x.Id)) {
             InvalidCache(applicationId, id);
         }
         foreach (var relation in relations) {
@@ -217,7 +217,7 @@ public class TaskRelationRepository : ITaskRelationRepository {
     /// <param name="id">实体id</param>
     /// <returns>缓存键</returns>
     private string BuildCacheKey(Guid applicationId, Guid id) {
-        return Message_CachePrefix + applicationId.ToString() + "-" + id.ToString();
+        return CachePrefix + applicationId.ToString() + "-" + id.ToString();
     }
 
     /// <summary>

@@ -33,10 +33,10 @@ namespace GALREVAN.ProjectManagement.Business
             IEnumerable<ITaskBeforeSaveInterceptor> taskBeforeSaveInterceptors,
             IEnumerable<ITaskAfterSavedInterceptor> taskAfterSavedInterceptors,
             IEnumerable<ITaskAfterDeletedInterceptor> taskAfterDeleteInterceptors,
-            IPermissionValidator permissionValidation,
+            IPermissionValidator permissionValidator,
             ITaskModelFactory taskModelFactory,
             ITaskRelationModelFactory taskRelationModelFactory,
-            ILogger<TaskService> logger) : base(permissionValidation, logger)
+            ILogger<TaskService> logger) : base(permissionValidator, logger)
         {
             _taskRepository = taskRepository;
             _taskRelationRepository = taskRelationRepository;
@@ -363,7 +363,7 @@ namespace GALREVAN.ProjectManagement.Business
                 ListId = model.ListTaskId.ToList(),
             });
 
-            var subtaskRequest = oldTasks.Select(x => new TaskPatchRequestModel
+            var patchRequests = oldTasks.Select(x => new TaskPatchRequestModel
             {
                 Id = x.Id,
                 ObjectId = model.ObjectId,
@@ -371,7 +371,7 @@ namespace GALREVAN.ProjectManagement.Business
                 ObjectAction = model.ObjectAction,
             });
 
-            var result = await _taskRepository.PatchUpdateAsync(applicationId, subtaskRequest, actor.UserId);
+            var result = await _taskRepository.PatchUpdateAsync(applicationId, patchRequests, actor.UserId);
 
             return result;
         }
@@ -428,13 +428,13 @@ namespace GALREVAN.ProjectManagement.Business
                 })).ToList();
             }
 
-            var subtaskRequest = oldTasks.Select(x => new TaskPatchRequestModel
+            var patchRequests = oldTasks.Select(x => new TaskPatchRequestModel
             {
                 Id = x.Id,
                 StatusObj = PmStatusEnums.Done,
             });
 
-            var result = await _taskRepository.PatchUpdateAsync(applicationId, subtaskRequest, actor.UserId);
+            var result = await _taskRepository.PatchUpdateAsync(applicationId, patchRequests, actor.UserId);
 
             return result;
         }
