@@ -18,7 +18,7 @@ public class ProjectModelFactory : PmBaseModelFactory, IProjectModelFactory
 
     public async Task<ProjectViewModel> Create(PmProject project)
     {
-        return await Create(project, (RequestUser)null);
+        return await Create(project, actor: null);
     }
     public async Task<ProjectViewModel> Create(PmProject project, RequestUser actor)
     {
@@ -41,12 +41,12 @@ public class ProjectModelFactory : PmBaseModelFactory, IProjectModelFactory
     }
     public async Task<IEnumerable<ProjectViewModel>> Create(IEnumerable<PmProject> projects)
     {
-        return await Create(projects, (RequestUser)null);
+        return await Create(projects, actor: null);
     }
 
     public async Task<IEnumerable<ProjectViewModel>> Create(IEnumerable<PmProject> projects, bool verifyStatus)
     {
-        return await Create(projects, verifyStatus, (RequestUser)null);
+        return await Create(projects, verifyStatus, actor: null);
     }
 
     public async Task<IEnumerable<ProjectViewModel>> Create(IEnumerable<PmProject> projects, RequestUser actor)
@@ -61,12 +61,12 @@ public class ProjectModelFactory : PmBaseModelFactory, IProjectModelFactory
 
     public async Task<Pagination<ProjectViewModel>> Create(Pagination<PmProject> projectPage)
     {
-        return await Create(projectPage, (RequestUser)null);
+        return await Create(projectPage, actor: null);
     }
 
     public async Task<Pagination<ProjectViewModel>> Create(Pagination<PmProject> projectPage, bool verifyStatus)
     {
-        return await Create(projectPage, verifyStatus, (RequestUser)null);
+        return await Create(projectPage, verifyStatus, actor: null);
     }
 
     public async Task<Pagination<ProjectViewModel>> Create(Pagination<PmProject> projectPage, RequestUser actor)

@@ -46,10 +46,8 @@ namespace GALREVAN.ProjectManagement.Business
         {
             var projects = BuildQuery(applicationId, q);
 
-            var ret = await projects.Take(200)
+            return await projects.Take(200)
                 .ToListAsync();
-
-            return ret;
         }
 
         public virtual async Task<Pagination<PmProject>> GetAllAsync(Guid applicationId, ProjectQueryModel q)
@@ -70,9 +68,7 @@ namespace GALREVAN.ProjectManagement.Business
             else
                 order = q.Sort;
 
-            var ret = await projects.GetPagedAsync(q.CurrentPage.Value, q.PageSize.Value, order);
-
-            return ret;
+            return await projects.GetPagedAsync(q.CurrentPage.Value, q.PageSize.Value, order);
         }
 
         public virtual async Task<IEnumerable<PmProject>> ListByIdsAsync(Guid applicationId, IEnumerable<Guid> projectIds)
@@ -123,33 +119,28 @@ namespace GALREVAN.ProjectManagement.Business
 
             var key = BuildCacheKey(applicationId, projectId);
 
-            var result = await _cacheService.GetOrCreate(key, async () =>
+            return await _cacheService.GetOrCreate(key, async () =>
             {
                 return await FindWithoutCacheAsync(applicationId, projectId);
             });
-
-            return result;
         }
 
         public virtual async Task<PmProject> FindAsyncByObjectId(Guid applicationId, Guid objectId)
         {
-            var project = await _dbContext.Projects
+            return await _dbContext.Projects
                     .AsNoTracking()
                     .FirstOrDefaultAsync(q => q.ApplicationId.Equals(applicationId) 
                     && q.ObjectId.Equals(objectId)
                     && !q.IsDeleted);
-
-            return project;
         }
 
 
         public virtual async Task<PmProject> FindByCodeAsync(Guid applicationId, string code)
         {
-            var project = await _dbContext.Projects.AsNoTracking()
+            return await _dbContext.Projects.AsNoTracking()
                 .FirstOrDefaultAsync(q => q.ApplicationId.Equals(applicationId)
                 && q.Code.Equals(code)
                 && !q.IsDeleted);
-            return project;
 
         }
 
@@ -415,22 +406,22 @@ namespace GALREVAN.ProjectManagement.Business
 
                     if (project.EstimateFromDate != null)
                     {
-                        current.EstimateFromDate = (DateTime)project.EstimateFromDate;
+                        current.EstimateFromDate = project.EstimateFromDate;
                     }
 
                     if (project.FromDate != null)
                     {
-                        current.FromDate = (DateTime)project.FromDate;
+                        current.FromDate = project.FromDate;
                     }
 
                     if (project.ToDate != null)
                     {
-                        current.ToDate = (DateTime)project.ToDate;
+                        current.ToDate = project.ToDate;
                     }
 
                     if (project.FinishDate != null)
                     {
-                        current.FinishDate = (DateTime)project.FinishDate;
+                        current.FinishDate = project.FinishDate;
                     }
 
                     if (project.ActualTime != 0)
@@ -446,7 +437,7 @@ namespace GALREVAN.ProjectManagement.Business
                     if (project.Order != null)
                     {
                         needsReorder = true;
-                        current.Order = (int)project.Order;
+                        current.Order = project.Order;
                     }
 
                     if (project.Priority != 0)
@@ -486,7 +477,7 @@ namespace GALREVAN.ProjectManagement.Business
 
                     if (project.ObjectId != null)
                     {
-                        current.ObjectId = (Guid)project.ObjectId;
+                        current.ObjectId = project.ObjectId;
                     }
 
                     if (!string.IsNullOrEmpty(project.ObjectType))

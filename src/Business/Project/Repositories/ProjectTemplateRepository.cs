@@ -38,13 +38,11 @@ namespace GALREVAN.ProjectManagement.Business
             string cacheKey = BuildCacheKey(applicationId, templateId);
 
             //trying get from cache store
-            ProjectTemplate? template = await _cacheService.GetOrCreate(cacheKey, async () =>
+            return await _cacheService.GetOrCreate(cacheKey, async () =>
             {
                 return await _dbContext.ProjectTemplates.AsNoTracking()
                 .FirstOrDefaultAsync(x => x.ApplicationId == applicationId && x.Id == templateId);
             });
-
-            return template;
         }
 
         public virtual async Task<ProjectTemplate> FindAsync(Guid applicationId, string templateCode)
@@ -100,8 +98,7 @@ namespace GALREVAN.ProjectManagement.Business
             }
 
             // Check exist
-            var ret = await IsCodeExist(applicationId, template.Code, template.Id);
-            if (ret)
+            if (await IsCodeExist(applicationId, template.Code, template.Id))
             {
                 throw new ArgumentException("ProjectTemplateCodeExist");
             }
@@ -274,7 +271,7 @@ namespace GALREVAN.ProjectManagement.Business
             {
                 return true;
             }
-            return template.Id != (Guid)templateId;
+            return template.Id != templateId;
         }
 
         public virtual async Task ReorderTemplates(Guid applicationId)

@@ -50,8 +50,7 @@ namespace GALREVAN.ProjectManagement.Business
             q.CurrentPage ??= 1;
             q = _permissionValidator.BuildQueryModel<ProjectQueryModel>(q, actor);
             var res = await _projectRepository.GetAllAsync(applicationId, q);
-            var mods = await _projectModelFactory.Create(res, true, actor);
-            return mods;
+            return await _projectModelFactory.Create(res, true, actor);
         }
 
         public virtual async Task<ProjectViewModel> FindAsync(Guid applicationId, Guid projectId, RequestUser actor)
@@ -136,7 +135,7 @@ namespace GALREVAN.ProjectManagement.Business
             exist = await FindAsync(applicationId, project.Id, actor);
             var now = DateTime.Now;
             project.ApplicationId = applicationId;
-            if (project.StatusObj == PmStatusEnums.Completed || project.StatusObj == PmStatusEnums.Completed)
+            if (project.StatusObj == PmStatusEnums.Completed)
             {
                 if (project.FinishDate is null)
                 {
@@ -280,7 +279,7 @@ namespace GALREVAN.ProjectManagement.Business
                     throw new ExistException("ProjectCodeExist");
                 }
                 project.ApplicationId = applicationId;
-                if (project.StatusObj == PmStatusEnums.Completed || project.StatusObj == PmStatusEnums.Completed)
+                if (project.StatusObj == PmStatusEnums.Completed)
                 {
                     if (project.FinishDate is null)
                     {
@@ -362,9 +361,7 @@ namespace GALREVAN.ProjectManagement.Business
                 throw new InvalidOperationException("ProjectContainsChildren");
             }
 
-            var proj = await _projectRepository.DeleteAsync(applicationId, projectId, reorder, actor.UserId);
-
-            var project = proj;
+            var project = await _projectRepository.DeleteAsync(applicationId, projectId, reorder, actor.UserId);
             foreach (var interceptor in _projectAfterDeleteInterceptors.OrderBy(x => x.Order))
             {
                 BackgroundJob.Enqueue(() => interceptor.Intercept(applicationId, project, actor));
@@ -389,10 +386,9 @@ namespace GALREVAN.ProjectManagement.Business
 
             var proj = await _projectRepository.DeleteAsync(applicationId, projectCode, reorder, actor.UserId);
 
-            var projec = proj;
             foreach (var interceptor in _projectAfterDeleteInterceptors.OrderBy(x => x.Order))
             {
-                BackgroundJob.Enqueue(() => interceptor.Intercept(applicationId, projec, actor));
+                BackgroundJob.Enqueue(() => interceptor.Intercept(applicationId, proj, actor));
             }
 
             return proj;

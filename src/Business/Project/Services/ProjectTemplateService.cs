@@ -177,9 +177,8 @@ namespace GALREVAN.ProjectManagement.Business
             }
 
             await ProcessNewTasks(applicationId, parentTask, projectTemp.TasksObj);
-            var listTempTask = projectTemp.TasksObj;
 
-            return await _taskService.SaveAsync(applicationId, listTempTask, actor);
+            return await _taskService.SaveAsync(applicationId, projectTemp.TasksObj, actor);
         }
 
         private async Task ProcessNewTasks(Guid applicationId, PmTask parentTask, List<PmTask> tasks)

@@ -45,7 +45,6 @@ namespace GALREVAN.ProjectManagement.Business
         /// <returns></returns>
         public async Task<TemplateTaskModel> CreateTemplate(PmTask task)
         {
-            await Task.Delay(0);
             return PmMapperUtils.PmTaskMapper().Map<PmTask, TemplateTaskModel>(task);
         }
 

@@ -60,17 +60,13 @@ namespace GALREVAN.ProjectManagement.Business
         /// <inheritdoc />
         public virtual async Task<IEnumerable<PmTask>> ListAllAsync(Guid applicationId, TaskQueryModel q)
         {
-            var data = await BuildQuery(applicationId, q).Take(200).ToListAsync();
-
-            return data;
+            return await BuildQuery(applicationId, q).Take(200).ToListAsync();
         }
 
         /// <inheritdoc />
         public virtual async Task<int> CountAllAsync(Guid applicationId, TaskQueryModel q)
         {
-            var total = await BuildQuery(applicationId, q).CountAsync();
-
-            return total;
+            return await BuildQuery(applicationId, q).CountAsync();
         }
 
         public virtual async Task<Pagination<PmTask>> GetAllAsync(Guid applicationId, TaskQueryModel q)
@@ -187,21 +183,17 @@ namespace GALREVAN.ProjectManagement.Business
         /// <inheritdoc />
         public virtual async Task<IEnumerable<PmTask>> ListByParentTaskAsync(Guid applicationId, Guid taskId)
         {
-            var data = await _dbContext.Tasks.AsNoTracking()
+            return await _dbContext.Tasks.AsNoTracking()
                 .Where(x => 
                     x.ApplicationId == applicationId && 
                     x.ParentId == taskId)
                 .ToListAsync();
-
-            return data;
         }
         
         /// <inheritdoc />
         public virtual async Task<int> CountByParentTaskAsync(Guid applicationId, TaskQueryModel q)
         {
-            var total = await BuildQuery(applicationId, q).Take(200).CountAsync();
-
-            return total;
+            return await BuildQuery(applicationId, q).Take(200).CountAsync();
         }
         
         /// <inheritdoc />
@@ -209,23 +201,19 @@ namespace GALREVAN.ProjectManagement.Business
         {
             if (projectId is not null)//list by projectid
             {
-                var data = await _dbContext.Tasks.AsNoTracking()
+                return await _dbContext.Tasks.AsNoTracking()
                     .Where(x => 
                         x.ApplicationId == applicationId && 
                         x.ProjectId == projectId)
                     .ToListAsync();
-
-                return data;
             }
             else//list no project task
             {
-                var data = await _dbContext.Tasks.AsNoTracking()
+                return await _dbContext.Tasks.AsNoTracking()
                     .Where(x => 
                         x.ApplicationId == applicationId && 
                         (x.ProjectId == null || x.ProjectId == Guid.Empty))
                     .ToListAsync();
-
-                return data;
             }
         }
 
@@ -776,8 +764,6 @@ namespace GALREVAN.ProjectManagement.Business
                 {
                     _dbContext.Tasks.Update(exist);
                 }
-
-                exist = null;
 
                 #endregion
             }

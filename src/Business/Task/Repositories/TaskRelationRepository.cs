@@ -34,11 +34,10 @@ public class TaskRelationRepository : ITaskRelationRepository {
     /// <returns>关联关系列表</returns>
     public virtual async Task<IEnumerable<PmTaskRelation>> GetByTaskAsync(
         Guid applicationId, Guid taskId) {
-        var relations = await _dataContext.TaskRelations
+        return await _dataContext.TaskRelations
             .Where(x => x.ApplicationId == applicationId &&
                        (x.Object1Key == taskId || x.Object2Key == taskId.ToString()))
             .ToListAsync();
-        return relations;
     }
 
     /// <summary>
@@ -189,8 +188,7 @@ public class TaskRelationRepository : ITaskRelationRepository {
 
     /// <inheritdoc />
     public virtual async Task<IEnumerable<PmTaskRelation>> DeleteAsync(Guid applicationId, Guid deleteId) {
-        var deletedList = await DeleteManyAsync(applicationId, new[] { deleteId });
-        return deletedList;
+        return await DeleteManyAsync(applicationId, new[] { deleteId });
     }
 
     /// <inheritdoc />

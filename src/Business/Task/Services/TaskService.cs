@@ -52,41 +52,35 @@ namespace GALREVAN.ProjectManagement.Business
         #region Query APIs
         public virtual async Task<IEnumerable<PmTask>> ListAllAsync(Guid applicationId, TaskQueryModel q)
         {
-            var data = await _taskRepository.ListAllAsync(applicationId, q);
-            return data;
+            return await _taskRepository.ListAllAsync(applicationId, q);
         }
 
         public virtual async Task<int> CountAllAsync(Guid applicationId, TaskQueryModel q)
         {
-            var data = await _taskRepository.CountAllAsync(applicationId, q);
-            return data;
+            return await _taskRepository.CountAllAsync(applicationId, q);
         }
 
         public virtual async Task<GALREVAN.Framework.Common.Pagination<TaskViewModel>> GetAllAsync(Guid applicationId, TaskQueryModel q, RequestUser actor)
         {
             SetDefaultQuery(applicationId, q, actor);
             var data = await _taskRepository.GetAllAsync(applicationId, q);
-            var viewModelsPagination = await _taskModelFactory.Create(data, true, actor);
-            return viewModelsPagination;
+            return await _taskModelFactory.Create(data, true, actor);
         }
 
         public virtual async Task<GALREVAN.Framework.Common.Pagination<TaskViewModel>> GetByProjectAsync(Guid applicationId, Guid projectId, TaskQueryModel q, RequestUser actor)
         {
             q.ProjectId = projectId;
-            var viewModelsPagination = await GetAllAsync(applicationId, q, actor);
-            return viewModelsPagination;
+            return await GetAllAsync(applicationId, q, actor);
         }
 
         public virtual async Task<IEnumerable<PmTask>> ListByProjectAsync(Guid applicationId, Guid? projectId)
         {
-            var pmTasks = await _taskRepository.ListByProjectAsync(applicationId, projectId);
-            return pmTasks;
+            return await _taskRepository.ListByProjectAsync(applicationId, projectId);
         }
 
         public virtual async Task<IEnumerable<PmTask>> ListByParentTaskAsync(Guid applicationId, Guid parentTaskId)
         {
-            var pmTasks = await _taskRepository.ListByParentTaskAsync(applicationId, parentTaskId);
-            return pmTasks;
+            return await _taskRepository.ListByParentTaskAsync(applicationId, parentTaskId);
         }
 
         public virtual async Task<TaskViewModel> FindAsync(Guid applicationId, Guid taskId, RequestUser actor)
@@ -216,9 +210,7 @@ namespace GALREVAN.ProjectManagement.Business
 
 
             // Save tasks
-            existingTasks = await _taskRepository.SaveAsync(applicationId, tasks, reorder, actor.UserId);
-
-            var res = existingTasks;
+            var res = await _taskRepository.SaveAsync(applicationId, tasks, reorder, actor.UserId);
 
             // Raise saved event
             foreach (var interceptor in _taskAfterSavedInterceptors.OrderBy(x => x.Order))
@@ -239,9 +231,7 @@ namespace GALREVAN.ProjectManagement.Business
 
         public virtual async Task<TaskViewModel> PatchUpdateAsync(Guid applicationId, TaskPatchRequestModel task, RequestUser actor)
         {
-            var result = (await PatchUpdateAsync(applicationId, new[] { task }, actor));
-
-            var taskRes = result.FirstOrDefault();
+            var taskRes = (await PatchUpdateAsync(applicationId, new[] { task }, actor)).FirstOrDefault();
             if (taskRes == null)
                 return null;
 
@@ -278,12 +268,10 @@ namespace GALREVAN.ProjectManagement.Business
             var deletedTask = await _taskRepository.DeleteAsync(applicationId, taskId, reorder);
             await _taskRelationRepository.DeleteByTaskAsync(applicationId, deletedTask.Id);
 
-            var res = deletedTask;
-
             foreach (var interceptor in _taskAfterDeleteInterceptors.OrderBy(x => x.Order))
-                Hangfire.BackgroundJob.Enqueue(() => interceptor.Intercept(applicationId, res, actor));
+                Hangfire.BackgroundJob.Enqueue(() => interceptor.Intercept(applicationId, deletedTask, actor));
 
-            return res;
+            return deletedTask;
         }
 
         public virtual async Task<PmTask> DeleteAsync(Guid applicationId, string taskCode, RequestUser actor)
@@ -300,12 +288,10 @@ namespace GALREVAN.ProjectManagement.Business
             var deletedTask = await _taskRepository.DeleteAsync(applicationId, taskCode, reorder);
             await _taskRelationRepository.DeleteByTaskAsync(applicationId, deletedTask.Id);
 
-            var res = deletedTask;
-
             foreach (var interceptor in _taskAfterDeleteInterceptors.OrderBy(x => x.Order))
-                Hangfire.BackgroundJob.Enqueue(() => interceptor.Intercept(applicationId, res, actor));
+                Hangfire.BackgroundJob.Enqueue(() => interceptor.Intercept(applicationId, deletedTask, actor));
 
-            return res;
+            return deletedTask;
         }
 
         public virtual async Task<IEnumerable<PmTask>> DeleteManyAsync(Guid applicationId, Guid[] deleteIds, RequestUser actor)
@@ -371,9 +357,7 @@ namespace GALREVAN.ProjectManagement.Business
                 ObjectAction = model.ObjectAction,
             });
 
-            var result = await _taskRepository.PatchUpdateAsync(applicationId, patchRequests, actor.UserId);
-
-            return result;
+            return await _taskRepository.PatchUpdateAsync(applicationId, patchRequests, actor.UserId);
         }
 
         public virtual async Task<TaskViewModel> UnlinkTaskExternal(Guid applicationId, Guid taskId, RequestUser actor)
@@ -385,16 +369,12 @@ namespace GALREVAN.ProjectManagement.Business
             task.ObjectId = null;
             task.ObjectType = null;
 
-            var result = await SaveAsync(applicationId, task, actor);
-
-            return result;
+            return await SaveAsync(applicationId, task, actor);
         }
 
         public virtual async Task<PmTask> GetByRef(Guid applicationId, Guid refId, string refType, string refAction)
         {
-            var task = (await _taskRepository.GetAllAsync(applicationId, new TaskQueryModel { RefObjectId = refId, RefAction = refAction, RefType = refType })).Content.FirstOrDefault();
-
-            return task;
+            return (await _taskRepository.GetAllAsync(applicationId, new TaskQueryModel { RefObjectId = refId, RefAction = refAction, RefType = refType })).Content.FirstOrDefault();
         }
 
         public virtual async Task<Framework.Common.Pagination<PmTask>> GetListTaskLinkByObjectId(Guid applicationId, Guid objectId)
@@ -404,8 +384,7 @@ namespace GALREVAN.ProjectManagement.Business
                 PageSize = int.MaxValue,
                 RefObjectId = objectId,
             };
-            var data = await _taskRepository.GetAllAsync(applicationId, q);
-            return data;
+            return await _taskRepository.GetAllAsync(applicationId, q);
         }
 
         public virtual async Task<IEnumerable<PmTask>> MarkTaskDone(Guid applicationId, TaskExternalLinkModel model, RequestUser actor)
@@ -434,9 +413,7 @@ namespace GALREVAN.ProjectManagement.Business
                 StatusObj = PmStatusEnums.Done,
             });
 
-            var result = await _taskRepository.PatchUpdateAsync(applicationId, patchRequests, actor.UserId);
-
-            return result;
+            return await _taskRepository.PatchUpdateAsync(applicationId, patchRequests, actor.UserId);
         }
 
         #endregion
