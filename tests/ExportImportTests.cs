@@ -8,7 +8,7 @@ using Xunit;
 
 namespace GALREVAN.ProjectManagement.Business.Tests
 {
-    /// <summary>Job 10: tasks exported to templates and imported back, with their files.</summary>
+    /// <summary>Tasks exported to templates and imported back, with their files.</summary>
     [Collection("db")]
     public class ExportImportTests
     {

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace GALREVAN.ProjectManagement.Business.Tests
 {
-    /// <summary>Jobs 11 and 12: the permission rules, the validator chosen by setting, and status by date.</summary>
+    /// <summary>The permission rules, the validator chosen by setting, and status by date.</summary>
     [Collection("db")]
     public class PermissionTests
     {

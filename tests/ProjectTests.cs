@@ -9,7 +9,7 @@ using Xunit;
 
 namespace GALREVAN.ProjectManagement.Business.Tests
 {
-    /// <summary>Jobs 2 and 3: projects saved, read, listed, ordered as a tree, deleted and cloned.</summary>
+    /// <summary>Projects saved, read, listed, ordered as a tree, deleted and cloned.</summary>
     [Collection("db")]
     public class ProjectTests
     {

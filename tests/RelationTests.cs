@@ -8,7 +8,7 @@ using Xunit;
 
 namespace GALREVAN.ProjectManagement.Business.Tests
 {
-    /// <summary>Jobs 8 and 9: subtasks, task relations, and links to outside objects.</summary>
+    /// <summary>Subtasks, task relations, and links to outside objects.</summary>
     [Collection("db")]
     public class RelationTests
     {

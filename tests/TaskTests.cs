@@ -7,7 +7,7 @@ using Xunit;
 
 namespace GALREVAN.ProjectManagement.Business.Tests
 {
-    /// <summary>Jobs 6, 7 and 13: tasks saved, patched, read, listed, ordered as a tree and deleted; extend properties.</summary>
+    /// <summary>Tasks saved, patched, read, listed, ordered as a tree and deleted; extend properties.</summary>
     [Collection("db")]
     public class TaskTests
     {

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace GALREVAN.ProjectManagement.Business.Tests
 {
-    /// <summary>Jobs 4 and 5: templates, and projects made from a template.</summary>
+    /// <summary>Templates, and projects made from a template.</summary>
     [Collection("db")]
     public class TemplateTests
     {
