@@ -12,8 +12,8 @@ namespace GALREVAN.ProjectManagement.Business.Tests
     [Collection("db")]
     public class PermissionTests
     {
-        private static readonly string Right190617 = 190617.ToString("X");
-        private static readonly string Right190609 = 190609.ToString("X");
+        private static readonly string PmAdminRight = 190617.ToString("X");
+        private static readonly string PmSupervisorRight = 190609.ToString("X");
         private readonly PmFixture _fixture;
         private readonly RequestUser _user = PmFixture.NewUser("staff");
 
@@ -29,9 +29,9 @@ namespace GALREVAN.ProjectManagement.Business.Tests
             var id = _user.UserId.ToString();
 
             Assert.True(validator.AllowToModify(new PmTask(), new RequestUser { IsSuperUser = true }));
-            var admin = new RequestUser { UserId = Guid.NewGuid(), ListRights = new List<string> { Right190617 } };
+            var admin = new RequestUser { UserId = Guid.NewGuid(), ListRights = new List<string> { PmAdminRight } };
             Assert.True(validator.AllowToModify(new PmTask(), admin));
-            var supervisor = new RequestUser { UserId = Guid.NewGuid(), ListRights = new List<string> { Right190609 } };
+            var supervisor = new RequestUser { UserId = Guid.NewGuid(), ListRights = new List<string> { PmSupervisorRight } };
             Assert.True(validator.AllowToView(new PmTask(), supervisor));
             Assert.False(validator.AllowToModify(new PmTask(), supervisor));
 

@@ -269,7 +269,7 @@ namespace GALREVAN.ProjectManagement.Business
             await _taskRelationRepository.DeleteByTaskAsync(applicationId, deletedTask.Id);
 
             foreach (var interceptor in _taskAfterDeleteInterceptors.OrderBy(x => x.Order))
-                Hangfire.BackgroundJob.Enqueue(() => interceptor.Intercept(applicationId, deletedTask, actor));
+                BackgroundJob.Enqueue(() => interceptor.Intercept(applicationId, deletedTask, actor));
 
             return deletedTask;
         }
@@ -289,7 +289,7 @@ namespace GALREVAN.ProjectManagement.Business
             await _taskRelationRepository.DeleteByTaskAsync(applicationId, deletedTask.Id);
 
             foreach (var interceptor in _taskAfterDeleteInterceptors.OrderBy(x => x.Order))
-                Hangfire.BackgroundJob.Enqueue(() => interceptor.Intercept(applicationId, deletedTask, actor));
+                BackgroundJob.Enqueue(() => interceptor.Intercept(applicationId, deletedTask, actor));
 
             return deletedTask;
         }
@@ -315,7 +315,7 @@ namespace GALREVAN.ProjectManagement.Business
 
             foreach (var interceptor in _taskAfterDeleteInterceptors.OrderBy(x => x.Order))
                 foreach (var task in deletedTasks.Where(x => x.Id != Guid.Empty))
-                    Hangfire.BackgroundJob.Enqueue(() => interceptor.Intercept(applicationId, task, actor));
+                    BackgroundJob.Enqueue(() => interceptor.Intercept(applicationId, task, actor));
 
             return deletedTasks;
         }
@@ -334,7 +334,7 @@ namespace GALREVAN.ProjectManagement.Business
 
             foreach (var interceptor in _taskAfterDeleteInterceptors.OrderBy(x => x.Order))
                 foreach (var task in deletedTasks.Where(x => x.Id != Guid.Empty))
-                    Hangfire.BackgroundJob.Enqueue(() => interceptor.Intercept(applicationId, task, actor));
+                    BackgroundJob.Enqueue(() => interceptor.Intercept(applicationId, task, actor));
 
             return deletedTasks;
         }
