@@ -199,7 +199,7 @@ namespace GALREVAN.ProjectManagement.Business
 
             if (project == null)
             {
-                throw new ArgumentException("ProjectNotFound");
+                throw new ArgumentException(IProjectRepository.ProjectNotFound);
             }
 
             project.IsDeleted = true;
@@ -231,7 +231,7 @@ namespace GALREVAN.ProjectManagement.Business
 
             if (project == null)
             {
-                throw new ArgumentException("ProjectNotFound");
+                throw new ArgumentException(IProjectRepository.ProjectNotFound);
             }
 
             project.IsDeleted = true;

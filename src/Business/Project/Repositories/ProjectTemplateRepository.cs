@@ -100,7 +100,7 @@ namespace GALREVAN.ProjectManagement.Business
             // Check exist
             if (await IsCodeExist(applicationId, template.Code, template.Id))
             {
-                throw new ArgumentException("ProjectTemplateCodeExist");
+                throw new ArgumentException(IProjectTemplateRepository.ProjectTemplateCodeExist);
             }
             bool reorder = false;
 

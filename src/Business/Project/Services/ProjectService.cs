@@ -130,7 +130,7 @@ namespace GALREVAN.ProjectManagement.Business
             var exist = await FindByCodeAsync(applicationId, project.Code, actor);
             if (exist != null && exist.Id != project.Id)
             {
-                throw new ExistException("ProjectCodeExist");
+                throw new ExistException(IProjectService.ProjectCodeExist);
             }
             exist = await FindAsync(applicationId, project.Id, actor);
             var now = DateTime.Now;
@@ -276,7 +276,7 @@ namespace GALREVAN.ProjectManagement.Business
                 var exist = await FindByCodeAsync(applicationId, project.Code, actor);
                 if (exist != null && exist.Id != project.Id)
                 {
-                    throw new ExistException("ProjectCodeExist");
+                    throw new ExistException(IProjectService.ProjectCodeExist);
                 }
                 project.ApplicationId = applicationId;
                 if (project.StatusObj == PmStatusEnums.Completed)
@@ -358,7 +358,7 @@ namespace GALREVAN.ProjectManagement.Business
             IEnumerable<PmProject> projects = await _projectRepository.GetDescendants(applicationId, projectId);
             if (projects != null && projects.Count() > 0 && projects.Any(x => x.Id != projectId))
             {
-                throw new InvalidOperationException("ProjectContainsChildren");
+                throw new InvalidOperationException(IProjectService.ProjectContainsChildren);
             }
 
             var project = await _projectRepository.DeleteAsync(applicationId, projectId, reorder, actor.UserId);
@@ -381,7 +381,7 @@ namespace GALREVAN.ProjectManagement.Business
             IEnumerable<PmProject> projects = await _projectRepository.GetDescendants(applicationId, project?.Id);
             if (projects != null && projects.Count() > 0 && projects.Any(x => x.Code != projectCode))
             {
-                throw new InvalidOperationException("ProjectContainsChildren");
+                throw new InvalidOperationException(IProjectService.ProjectContainsChildren);
             }
 
             var proj = await _projectRepository.DeleteAsync(applicationId, projectCode, reorder, actor.UserId);
